@@ -1,0 +1,8 @@
+namespace DalleVia.Core
+{
+    public enum BindingDevice
+    {
+        Keyboard,
+        Gamepad,
+    }
+}

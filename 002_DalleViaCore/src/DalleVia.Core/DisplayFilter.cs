@@ -1,0 +1,13 @@
+namespace DalleVia.Core
+{
+    public enum DisplayFilter
+    {
+        Nearest,
+        Bilinear,
+        Sharp,
+        XBRZ,
+        ScaleFX,
+        LCD,
+        CRT,
+    }
+}

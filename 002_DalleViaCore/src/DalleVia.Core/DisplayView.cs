@@ -1,0 +1,8 @@
+namespace DalleVia.Core
+{
+    public enum DisplayView
+    {
+        Original,
+        Extended,
+    }
+}

@@ -1,0 +1,13 @@
+namespace DalleVia.Core
+{
+    public enum GameAction
+    {
+        Left,
+        Right,
+        Jump,
+        Interact,
+        Confirm,
+        JumpLeft,
+        JumpRight,
+    }
+}

@@ -1,0 +1,8 @@
+namespace DalleVia.Core
+{
+    public enum GameSize
+    {
+        Large,
+        Small,
+    }
+}

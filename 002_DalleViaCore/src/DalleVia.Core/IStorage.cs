@@ -1,0 +1,8 @@
+namespace DalleVia.Core
+{
+    public interface IStorage
+    {
+        SaveData Load();
+        void Save(SaveData data);
+    }
+}
