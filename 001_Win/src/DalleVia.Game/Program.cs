@@ -89,7 +89,7 @@ internal static class Program
         run.Settings = SettingsStore.Load(ArgStr(args, "--settings", null));
         var resSpec = ArgStr(args, "--resolution", null);
         if (resSpec != null) run.Settings.Resolution = resSpec.StartsWith("128")
-            ? GameSize.Size128x128 : GameSize.Size176x144;
+            ? GameSize.Small : GameSize.Large;
         LogConsole.Log("games: " + run.JarFor(1) + " | " + run.JarFor(2));
         run.NoSound = Array.IndexOf(args, "--no-sound") >= 0;
         if (run.NoSound) SettingsStore.StartMuted(run.Settings);
@@ -246,7 +246,7 @@ internal static class Program
             int frameNo = 0;
             var zoom = new ZoomTransition();
             // Frame View 1 draws the game at a larger view, sized from the screen and the zoom
-            int gameZoom = settings.View == DisplayView.FrameView1 ? ViewZoom(settings, bh) : 0;
+            int gameZoom = settings.View == DisplayView.Extended ? ViewZoom(settings, bh) : 0;
             int zoomAlpha = gameZoom;     // the zoom last rendered
             float overlayScale = 1f;      // the last scale actually rendered (the zoom animation's source)
             double resizedAt = -1;        // when the window was last resized, for the snap delay
@@ -286,14 +286,14 @@ internal static class Program
                 bool fullscreenState = SyncFullscreen(settings);
 
                 // View 0 = native picture in an integer-scaled window, View 1 = Frame View 1
-                if (settings.View == DisplayView.FrameView1)
+                if (settings.View == DisplayView.Extended)
                 {
                     // +/- step Frame View's zoom
                     ViewZoomKeys(settings, bh);
                 }
                 else ApplyWindowScale(settings, bw, bh, fullscreenState, ref resizedAt);
                 double canvasNow = Raylib.GetTime();
-                int newGameZoom = settings.View == DisplayView.FrameView1 ? ViewZoom(settings, bh) : 0;
+                int newGameZoom = settings.View == DisplayView.Extended ? ViewZoom(settings, bh) : 0;
                 if (newGameZoom != gameZoom)
                 {
                     // a zoom change animates; turning the view on or off does not
@@ -333,8 +333,8 @@ internal static class Program
                         char edge = spec[0] is '+' or '-' ? spec[0] : ' ';
                         string body = edge != ' ' ? spec[1..] : spec;
                         var device = body.StartsWith("Pad:", StringComparison.OrdinalIgnoreCase)
-                            ? BindingDevice.Pad : BindingDevice.Keyboard;
-                        if (device == BindingDevice.Pad) body = body[4..];
+                            ? BindingDevice.Gamepad : BindingDevice.Keyboard;
+                        if (device == BindingDevice.Gamepad) body = body[4..];
                         else if (body.Equals("F11", StringComparison.OrdinalIgnoreCase))
                         {
                             settings.Fullscreen = !settings.Fullscreen;
@@ -690,7 +690,7 @@ internal static class Program
 
         public string JarFor(int game)
         {
-            int t = Settings.Resolution == GameSize.Size128x128 ? 1 : 0;
+            int t = Settings.Resolution == GameSize.Small ? 1 : 0;
             return Jars[game - 1, t] ?? Jars[game - 1, 1 - t];
         }
 

@@ -9,7 +9,7 @@ internal sealed class RaylibFontMetrics : IFontMetrics
 {
     private readonly Font _font = Raylib.GetFontDefault();
 
-    private static float Size(FontKind k) => k == FontKind.Large ? 12 : 10;
+    private static float Size(FontKind k) => k == FontKind.Bold ? 12 : 10;
 
     public int StringWidth(string s, FontKind font) => (int)Raylib.MeasureTextEx(_font, s, Size(font), 1).X;
 

@@ -37,9 +37,9 @@ internal static class SettingsStore
             IntegerScale = dto.IntegerScale,
             Filter = f,
             Ghosting = dto.Ghosting,
-            View = Enum.TryParse<DisplayView>(dto.View, true, out var v) ? v : DisplayView.Letterbox,
+            View = Enum.TryParse<DisplayView>(dto.View, true, out var v) ? v : DisplayView.Original,
             ViewZoom = Math.Clamp(dto.ViewZoom, 0, 16),
-            Resolution = Enum.TryParse<GameSize>(dto.Resolution, true, out var r) ? r : GameSize.Normal,
+            Resolution = Enum.TryParse<GameSize>(dto.Resolution, true, out var r) ? r : GameSize.Large,
             RevampedMovement = dto.RevampedMovement,
             Vibration = dto.Vibration,
         };

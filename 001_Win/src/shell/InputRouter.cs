@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using DalleVia.Core;
-using DalleVia.Core.App;
+using static DalleVia.Core.App;
 
 namespace DalleVia.Game
 {
@@ -192,9 +192,9 @@ namespace DalleVia.Game
                     case "DDown" or "SDown": add(Logical.Down); break;
                     case "A": add(Logical.Fire); break;
                 }
-                if (acts.Contains(GameAction.Fire)) add(Logical.Fire);
+                if (acts.Contains(GameAction.Confirm)) add(Logical.Fire);
             }
-            else if (ctx == InputContext.ProfileScan && name == "A")
+            else if (ctx == InputContext.Menu && name == "A")
                 add(Logical.Fire);
             else
                 foreach (var a in acts) add(Logical.Of(a));

@@ -55,8 +55,8 @@ namespace DalleVia.Core
 
         void DrawTiles(Canvas g, int x, int y, int mapX, int mapY, int cntW, int cntH)
         {
-            if (mapX + cntW > _mapW) cntW--;
-            if (mapY + cntH > _mapH) cntH--;
+            if (ClampX && mapX + cntW > _mapW) cntW--;
+            if (ClampY && mapY + cntH > _mapH) cntH--;
 
             int drawY = y;
             int dataRow = mapX + mapY * _mapW;
@@ -65,7 +65,7 @@ namespace DalleVia.Core
                 int drawX = x, idx = dataRow;
                 for (int w = 0; w < cntW; w++)
                 {
-                    g.DrawImage(_tiles[_data[idx]], drawX, drawY, 20);
+                    g.DrawImage(_tiles[_data[(mapX + w) % _mapW + (mapY + h) % _mapH * _mapW]], drawX, drawY, 20);
                     drawX += _tileW; idx++;
                 }
                 drawY += _tileH; dataRow += _mapW;
@@ -95,7 +95,7 @@ namespace DalleVia.Core
             int dx = camX % _tileW, dy = camY % _tileH;
             int actCol = col - _lastCol, actRow = row - _lastRow;
 
-            if (_lastCol == -1 && ClampX || actCol > 1 || actCol < -1 || actRow > 1 || actRow < -1)
+            if (_lastCol == -1 || actCol > 1 || actCol < -1 || actRow > 1 || actRow < -1)
             {
                 int camShiftX = camX - dx, camShiftY = camY - dy;
                 int colShift = col % _cols, rowShift = row % _rows;

@@ -142,7 +142,7 @@ internal sealed class AudioHost : IGameHost, IDisposable
             _volume = _pendingVolume;
             _pendingVolume = -1;
             Build();
-            if (_volume > 0) { Play(Sfx.Explosion); } //so the setting can be heard
+            if (_volume > 0) { Play(Sfx.Coin); } //so the setting can be heard
             return;
         }
         if (_loopsLeft > 0 && _current is { } s && !Raylib.IsSoundPlaying(s))

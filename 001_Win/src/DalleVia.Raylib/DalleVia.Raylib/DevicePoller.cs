@@ -113,7 +113,7 @@ internal sealed class DevicePoller
         int pad = FirstPad();
         if (pad < 0)
         {
-            if (_padDown.Count > 0) { _padDown.Clear(); _router.ReleaseAll(BindingDevice.Pad); } //pad removed: lets go
+            if (_padDown.Count > 0) { _padDown.Clear(); _router.ReleaseAll(BindingDevice.Gamepad); } //pad removed: lets go
             return;
         }
         foreach ((string name, GamepadButton button) in PadButtons)
@@ -134,7 +134,7 @@ internal sealed class DevicePoller
     private void Set(string name, bool down, double now)
     {
         if (_priming) { if (down) { _ = _padDown.Add(name); } return; }
-        if (down && _padDown.Add(name)) { _router.Press(BindingDevice.Pad, name, now); }
-        else if (!down && _padDown.Remove(name)) { _router.Release(BindingDevice.Pad, name); }
+        if (down && _padDown.Add(name)) { _router.Press(BindingDevice.Gamepad, name, now); }
+        else if (!down && _padDown.Remove(name)) { _router.Release(BindingDevice.Gamepad, name); }
     }
 }

@@ -19,10 +19,10 @@ internal readonly record struct Logical(int Code, int Action)
     {
         GameAction.Left => Left,
         GameAction.Right => Right,
-        GameAction.Up => Up,
-        GameAction.Down => Down,
-        GameAction.Fire => Fire,
-        GameAction.Pause => new Logical(49, 0),
+        GameAction.Jump => Up,
+        GameAction.Interact => Down,
+        GameAction.Confirm => Fire,
+        GameAction.JumpLeft => new Logical(49, 0),
         _ => new Logical(51, 0),
     };
 }

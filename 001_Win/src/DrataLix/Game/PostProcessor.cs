@@ -74,11 +74,11 @@ internal sealed class PostProcessor : IDisposable
     /// nearest-neighbour for the rest of the session with a console warning.</summary>
     public DisplayFilter Effective(DisplayFilter wanted)
     {
-        if (_broken.Contains(wanted)) return DisplayFilter.None;
+        if (_broken.Contains(wanted)) return DisplayFilter.Nearest;
         bool available = wanted switch
         {
             DisplayFilter.Sharp => Sharp() is not null,
-            DisplayFilter.xBRZ => Xbrz() is not null,
+            DisplayFilter.XBRZ => Xbrz() is not null,
             DisplayFilter.LCD => Lcd() is not null,
             DisplayFilter.CRT => Crt() is not null,
             DisplayFilter.ScaleFX => Enumerable.Range(0, 5).All(i => SfxPass(i) is not null),
@@ -89,7 +89,7 @@ internal sealed class PostProcessor : IDisposable
             _broken.Add(wanted);
             LogConsole.Log($"filter {wanted} unavailable: using nearest");
         }
-        return available ? wanted : DisplayFilter.None;
+        return available ? wanted : DisplayFilter.Nearest;
     }
 
     private static void Set(Shader sh, string name, Vector2 v)
@@ -250,7 +250,7 @@ internal sealed class PostProcessor : IDisposable
             EnsureScene(sw, sh);
             BeginTextureMode(_scene);
             ClearBackground(Color.Black);
-            DrawPicture(game, DisplayFilter.None, dest);
+            DrawPicture(game, DisplayFilter.Nearest, dest);
             overlay();
             EndTextureMode();
 
@@ -280,11 +280,11 @@ internal sealed class PostProcessor : IDisposable
         var src = new Rectangle(0, 0, game.Width, game.Height);
         switch (filter)
         {
-            case DisplayFilter.None:
+            case DisplayFilter.Nearest:
                 SetTextureFilter(game, TextureFilter.Point);
                 DrawTexturePro(game, src, dest, Vector2.Zero, 0, Color.White);
                 return;
-            case DisplayFilter.Linear:
+            case DisplayFilter.Bilinear:
                 SetTextureFilter(game, TextureFilter.Bilinear);
                 DrawTexturePro(game, src, dest, Vector2.Zero, 0, Color.White);
                 return;
@@ -299,7 +299,7 @@ internal sealed class PostProcessor : IDisposable
                 EndShaderMode();
                 return;
             }
-            case DisplayFilter.xBRZ:
+            case DisplayFilter.XBRZ:
             {
                 SetTextureFilter(game, TextureFilter.Point);
                 var sh = Xbrz()!.Value;

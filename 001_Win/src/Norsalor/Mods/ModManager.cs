@@ -245,7 +245,7 @@ internal sealed class ModAssets : IAssets, IDisposable
 
     public byte[] ReadResource(string name) { string? p = Find(name); return p == null ? _inner.ReadResource(name) : File.ReadAllBytes(p); }
     public bool Exists(string name) => Find(name) != null || _inner.Exists(name);
-    public (int w, int h) ImageSize(string name) => ImageDecode.Size(ReadResource(name));
+    public (int Width, int Height) ImageSize(string name) => ImageDecode.Size(ReadResource(name));
     public Bitmap LoadBitmap(string name) => ImageDecode.Load(ReadResource(name));
     public void Dispose() => _owned?.Dispose();
 }

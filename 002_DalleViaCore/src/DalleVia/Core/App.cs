@@ -965,7 +965,7 @@ namespace DalleVia.Core
             }
         }
 
-        private static List<string> Wrap(Canvas g, string text, int maxW, FontKind font)
+        internal static List<string> Wrap(Canvas g, string text, int maxW, FontKind font)
         {
             var lines = new List<string>();
             foreach (var para in text.Split('\n'))

@@ -1,0 +1,689 @@
+namespace DalleVia.Core;
+
+/// <summary>
+/// Game 1, "The Lost Tiara": the engine that runs the maps, the collision, the tile cache, Miki, the Morks
+/// and the HUD, one tick per <see cref="Update"/>. <see cref="Game2"/> overrides only what differs.
+/// </summary>
+public class Game : INorsalorGame
+{
+    private static readonly int[] JumpUp = { -6, -5, -5, -4, -4, -3, -3, -2, -2, -1, -1 };
+    private const int MaxFall = 6, AreaTime = 99, TicksPerSecond = 50, SafeTicks = 50, ScreenTicks = 150;
+    private const int TL = Canvas.Top | Canvas.Left;
+
+    protected readonly IAssets Assets;
+    protected readonly IGameHost Host;
+    protected readonly long Seed;
+    protected readonly GameLayout L;
+
+    private readonly HeldDirections _held = new();
+    private readonly TileLayer[] _layers = new TileLayer[3];
+    private readonly List<Mork>[] _morks = new List<Mork>[3];
+    private readonly int[] _flags = new int[25];
+    private readonly List<int> _hints = new();
+    private ITileCollision _col;
+
+    private bool _rendering;
+    private Bitmap[] _tiles;
+    private Bitmap _sprites, _lord, _digits, _orbs, _gameOver;
+    private MapView _view, _backdrop;
+    private int _drawX, _drawY, _camX, _camY;   // where the last frame put the map
+
+    // Miki: a PlayerW square, top-left at (_x, _y)
+    private int _x, _y, _dir = 1, _walkFrame, _walkTicks, _safe;
+    private bool _air, _fixedDx;
+    private int _jumpStep, _vy, _airDx, _jumpSub;
+
+    private int _state, _area, _frame, _stateTicks, _score, _coins, _lives, _time, _timeTicks;
+    private bool _wantsQuit;
+
+    public Game(IAssets assets, IGameHost host, long seed)
+    {
+        Assets = assets;
+        Host = host;
+        Seed = seed;
+        L = GameLayout.For(Number, assets.ImageSize("title.png").Width);
+        Strings = GameStrings.Load(assets, "en", L.UiStrings);
+        foreach (int t in SolidTiles) _flags[t] = 1;
+        foreach (int t in OneWayTiles) _flags[t] = 23;
+        ViewWidth = L.ScreenW;
+        ViewHeight = L.ScreenH;
+        LoadAreas();
+        EnterArea(Area.Main);
+    }
+
+    // ---- what game 2 changes
+
+    protected virtual int Number => 1;
+    protected virtual int[] SolidTiles => [1, 2, 3, 4, 5, Tile.GateTL, Tile.GateTR, Tile.GateBL, Tile.GateBR, Tile.CagedBird];
+    protected virtual int[] OneWayTiles => [Tile.Cloud, Tile.Ledge];
+    /// <summary>The world wraps both ways: nothing falls out of it and the camera is not clamped.</summary>
+    protected virtual bool Wraps => false;
+    protected virtual bool HasCage => true;
+    protected virtual int KeyTakenTile => Tile.GateMarker;
+    protected virtual int OpenGateTile(int gate) => 0;
+    protected virtual ITileCollision NewCollision() => new TileCollision();
+
+    protected virtual TileLayer LoadLayer(int area)
+    {
+        var layer = new TileLayer();
+        layer.LoadLayer(new DataReader(Assets.ReadResource("level")), area);
+        return layer;
+    }
+
+    // ---- INorsalorGame
+
+    public int ScreenWidth => L.ScreenW;
+    public int ScreenHeight => L.ScreenH;
+    public int ViewWidth { get; private set; }
+    public int ViewHeight { get; private set; }
+    public GameStrings Strings { get; private set; }
+    public bool BonusUnlocked { get; set; }
+    public bool WantsQuit => _wantsQuit;
+    public int Score => _score;
+    public int CurrentState => _state;
+    public int CurrentArea => _area;
+    public int Frame => _frame;
+    public DebugSettings Debug { get; set; } = new();
+    public Func<GameAction, string> ActionName { get; set; }
+    public EngineTweaks Tweaks { get; } = new();
+
+    internal int Lives => _lives;
+    internal int Coins => _coins;
+    internal int TimeLeft => _time;
+    internal (int X, int Y) Miki => (_x, _y);
+    internal TileLayer Layer(int area) => _layers[area];
+
+    public void SetView(int w, int h)
+    {
+        ViewWidth = Math.Max(w, L.ScreenW);
+        ViewHeight = Math.Max(h, L.ScreenH);
+    }
+
+    public void EnableRendering()
+    {
+        LoadImages();
+        _view = new MapView(!Wraps);
+        _backdrop = new MapView(false);
+        _rendering = true;
+    }
+
+    public void ReloadAssets()
+    {
+        Strings = GameStrings.Load(Assets, "en", L.UiStrings);
+        if (!_rendering) return;
+        LoadImages();
+        _view.Cols = _backdrop.Cols = 0;   // set up again with the new tiles
+    }
+
+    private void LoadImages()
+    {
+        Bitmap strip = Assets.LoadBitmap("tiles.png");
+        _tiles = new Bitmap[strip.Width / L.TileW];
+        for (int i = 0; i < _tiles.Length; i++)
+        {
+            var tile = new Bitmap(L.TileW, L.TileH);
+            new Canvas(tile).DrawImage(strip, -i * L.TileW, 0, TL);
+            _tiles[i] = tile;
+        }
+        _sprites = Assets.LoadBitmap("sprites.png");
+        _lord = Assets.LoadBitmap("lord.png");
+        _digits = Assets.LoadBitmap("digits.png");
+        _orbs = Assets.LoadBitmap("orbs.png");
+        _gameOver = Assets.LoadBitmap("gameover.png");
+    }
+
+    public void Start()
+    {
+        _score = 0;
+        _coins = 0;
+        _lives = 3;
+        _frame = 0;
+        _wantsQuit = false;
+        _held.Clear();
+        LoadAreas();
+        BeginAdventure();
+    }
+
+    public void ChooseMode(int index) => BeginAdventure();
+
+    private void BeginAdventure() => EnterArea(Area.Main);
+
+    public void Update(int dt, int totalMs)
+    {
+        _frame++;
+        _stateTicks++;
+        switch (_state)
+        {
+            case State.Playing:
+            case State.FinalStage:
+                Play();
+                break;
+            case State.GameOver:
+                if (_stateTicks >= ScreenTicks) _wantsQuit = true;
+                break;
+        }
+    }
+
+    public void KeyPressed(int key, int action)
+    {
+        _held.Press(key, action);
+        bool confirm = action == 8 || key == '5';
+        switch (_state)
+        {
+            case State.Playing:
+            case State.FinalStage:
+                if (action == 1 || key == '2') Jump(0);
+                else if (key == '1') Jump(-2);
+                else if (key == '3') Jump(2);
+                else if (action == 6 || key == '8') Interact();
+                break;
+            case State.GameOver:
+                if (confirm) _wantsQuit = true;
+                break;
+        }
+    }
+
+    public void KeyReleased(int key, int action) => _held.Release(key);
+
+    public void ReleaseAll() => _held.Clear();
+
+    public void DebugSkipLevel()
+    {
+        if (_state is not (State.Playing or State.FinalStage)) return;
+        if (_area == Area.Final) Finish();
+        else EnterArea(Area.Final);
+    }
+
+    public void BonusPointer(int x, int y, bool click) { }
+
+    // ---- areas
+
+    private void LoadAreas()
+    {
+        for (int a = 0; a < 3; a++)
+        {
+            var layer = _layers[a] = LoadLayer(a);
+            _morks[a] = new List<Mork>();
+            for (int ty = 0; ty < layer.Height; ty++)
+                for (int tx = 0; tx < layer.Width; tx++)
+                    if (layer[tx, ty] == 14)
+                    {
+                        layer[tx, ty] = 0;
+                        _morks[a].Add(new Mork { X = tx * L.TileW, Y = (ty + 1) * L.TileH - L.PlayerW - 1 });
+                    }
+        }
+    }
+
+    private TileLayer Map => _layers[_area];
+    private int MapW => Map.Width * L.TileW;
+    private int MapH => Map.Height * L.TileH;
+
+    private void EnterArea(int area)
+    {
+        _area = area;
+        _col = NewCollision();
+        _col.Setup(Map.Tiles, Map.Width, Map.Height, L.TileW, L.TileH, _flags);
+        _col.SetShift(0);
+        _time = AreaTime;
+        _timeTicks = 0;
+        _hints.Clear();
+        ToStart();
+        SetState(area == Area.Final ? State.FinalStage : State.Playing);
+    }
+
+    private void SetState(int state)
+    {
+        _state = state;
+        _stateTicks = 0;
+    }
+
+    /// <summary>Miki to the area's start: standing on its PortalA, else dropped in from its top-left corner.</summary>
+    private void ToStart()
+    {
+        (_x, _y) = (L.TileW, 0);
+        for (int i = 0; i < Map.Tiles.Length; i++)
+            if (Map.Tiles[i] == Tile.PortalA)
+            {
+                StandOn(i % Map.Width, i / Map.Width);
+                break;
+            }
+        _air = false;
+        _fixedDx = false;
+        _jumpSub = 0;
+    }
+
+    private void StandOn(int tx, int ty)
+    {
+        _x = tx * L.TileW + (L.TileW - L.PlayerW) / 2;
+        _y = (ty + 1) * L.TileH - L.PlayerW - 1;
+    }
+
+    private void SetTile(int tx, int ty, int tile)
+    {
+        Map.Set(tx, ty, tile);
+        foreach (var view in new[] { _view, _backdrop })
+            if (view != null && view.Data == Map.Tiles) view.Cache.OnTileChanged(tx, ty, tile);
+    }
+
+    private static int Mod(int a, int n) => (a % n + n) % n;
+
+    // ---- play
+
+    private void Play()
+    {
+        MoveMiki();
+        if (_state is not (State.Playing or State.FinalStage)) return;
+        TakeTiles();
+        MoveMorks();
+        if (_safe > 0) _safe--;
+        else if (TouchesMork()) Hit(false);
+        if (++_timeTicks >= TicksPerSecond)
+        {
+            _timeTicks = 0;
+            if (--_time <= 0)
+            {
+                Hit(false);
+                _time = AreaTime;
+            }
+        }
+        UpdateHints();
+    }
+
+    private void Jump(int dx)
+    {
+        if (_air) return;
+        _air = true;
+        _jumpStep = 0;
+        _jumpSub = 0;
+        _vy = 1;
+        _fixedDx = dx != 0;
+        _airDx = dx != 0 ? dx : _held.X;
+    }
+
+    private void MoveMiki()
+    {
+        int w = L.PlayerW;
+        if (!_air)
+        {
+            int walk = _held.X;
+            if (walk != 0)
+            {
+                _dir = Math.Sign(walk);
+                if (++_walkTicks >= (Tweaks.SlowWalkAnimation ? 8 : 4)) { _walkTicks = 0; _walkFrame ^= 1; }
+            }
+            Step(walk, 0);
+            if (!Wraps && _y + w + 1 >= MapH) { Hit(true); return; }
+            if (!_col.Move(_x, _y, w, w, 0, 1))
+            {
+                _air = true;
+                _jumpStep = JumpUp.Length;
+                _vy = 1;
+                _fixedDx = false;
+                _airDx = walk;
+            }
+            return;
+        }
+        int dx = _fixedDx || !Tweaks.RevampedMovement ? _airDx : _held.X;
+        int dy = _jumpStep < JumpUp.Length ? JumpUp[_jumpStep] : _vy;
+        if (EngineTweaks.JumpAdvance(Tweaks.SlowJump, ref _jumpSub, ref dx, ref dy))
+        {
+            if (_jumpStep < JumpUp.Length) _jumpStep++;
+            else _vy = Math.Min(_vy + 1, MaxFall);
+        }
+        if (dx != 0) _dir = Math.Sign(dx);
+        if (!Wraps && _y + dy + w >= MapH) { Hit(true); return; }
+        if (!Step(dx, dy)) return;
+        if (dy > 0)
+        {
+            _air = false;    // a fall that hits lands
+            _jumpSub = 0;
+        }
+        else
+        {
+            _jumpStep = JumpUp.Length;   // the head hit something: fall from here
+            _vy = 1;
+        }
+    }
+
+    /// <summary>Moves Miki through the collision; true when the vertical move was stopped.</summary>
+    private bool Step(int dx, int dy)
+    {
+        int w = L.PlayerW;
+        if (!Wraps)
+        {
+            dx = Math.Clamp(dx, -_x, MapW - w - 1 - _x);
+            dy = Math.Max(dy, -_y);
+        }
+        _col.Move(_x, _y, w, w, dx, dy);
+        _x += _col.OutDx;
+        _y += _col.OutDy;
+        if (Wraps)
+        {
+            _x = Mod(_x, MapW);
+            _y = Mod(_y, MapH);
+        }
+        return _col.OutDy != dy;
+    }
+
+    /// <summary>Every map cell under Miki's box, wrapped into the map.</summary>
+    private IEnumerable<(int X, int Y)> CellsUnder(int grow)
+    {
+        int w = L.PlayerW;
+        for (int ty = _y / L.TileH; ty <= (_y + w - 1) / L.TileH; ty++)
+            for (int tx = (_x - grow) / L.TileW; tx <= (_x + w - 1 + grow) / L.TileW; tx++)
+                yield return (Mod(tx, Map.Width), Mod(ty, Map.Height));
+    }
+
+    private void TakeTiles()
+    {
+        foreach (var (tx, ty) in CellsUnder(0).ToList())
+            switch (Map[tx, ty])
+            {
+                case Tile.Coin:
+                case Tile.CoinB:
+                    _score += Map[tx, ty] == Tile.Coin ? 10 : 50;
+                    _coins++;
+                    SetTile(tx, ty, 0);
+                    Host.Play(Sfx.Coin);
+                    break;
+                case Tile.Heart:
+                    _lives++;
+                    SetTile(tx, ty, 0);
+                    Host.Play(Sfx.Bonus);
+                    break;
+                case Tile.Key:
+                    SetTile(tx, ty, KeyTakenTile);
+                    Host.Play(Sfx.Key);
+                    OpenGates();
+                    break;
+            }
+    }
+
+    private void OpenGates()
+    {
+        for (int ty = 0; ty < Map.Height; ty++)
+            for (int tx = 0; tx < Map.Width; tx++)
+                if (Map[tx, ty] is >= Tile.GateTL and <= Tile.GateBR)
+                    SetTile(tx, ty, OpenGateTile(Map[tx, ty]));
+    }
+
+    /// <summary>The tile under the middle of Miki's box.</summary>
+    private int CentreTile =>
+        Map[Mod((_x + L.PlayerW / 2) / L.TileW, Map.Width), Mod((_y + L.PlayerW / 2) / L.TileH, Map.Height)];
+
+    private (int X, int Y)? CageBeside()
+    {
+        if (!HasCage) return null;
+        foreach (var cell in CellsUnder(2))
+            if (Map[cell.X, cell.Y] == Tile.CagedBird) return cell;
+        return null;
+    }
+
+    private void Interact()
+    {
+        int tile = CentreTile;
+        if (tile == Tile.PortalA && _area != Area.Final)
+        {
+            Host.Play(Sfx.Transportation);
+            EnterArea(_area == Area.Main ? Area.SubArea : Area.Main);
+        }
+        else if (tile == Tile.PortalB)
+        {
+            Host.Play(Sfx.Transportation);
+            if (_area == Area.Final) Finish();
+            else EnterArea(Area.Final);
+        }
+        else if (CageBeside() is { } cage)
+        {
+            Host.Play(Sfx.Cage);
+            _score += 500;
+            SetTile(cage.X, cage.Y, Tile.BirdSign);
+        }
+    }
+
+    /// <summary>The adventure is won: time bonus, the bonus game unlocked, back to the program.</summary>
+    private void Finish()
+    {
+        _score += _time * 10;
+        BonusUnlocked = true;
+        _wantsQuit = true;
+    }
+
+    private void UpdateHints()
+    {
+        int tile = CentreTile;
+        bool portal = tile is Tile.PortalA or Tile.PortalB;
+        bool cage = CageBeside() != null;
+        if (!portal) _hints.Remove(9);
+        if (!cage) _hints.Remove(10);
+        if (portal && !_hints.Contains(9)) _hints.Add(9);
+        if (cage && !_hints.Contains(10)) _hints.Add(10);
+    }
+
+    private void MoveMorks()
+    {
+        int w = L.PlayerW;
+        foreach (var m in _morks[_area])
+        {
+            m.Acc += Tweaks.MorkSpeedPercent;
+            int step = m.Acc / 100;
+            m.Acc %= 100;
+            if (++m.Ticks % 8 == 0) m.Frame ^= 1;
+            if (step == 0) continue;
+            int dx = step * m.Dir;
+            if (!Wraps) dx = Math.Clamp(dx, -m.X, MapW - w - 1 - m.X);
+            _col.Move(m.X, m.Y, w, w, dx, 0);
+            if (_col.OutDx != step * m.Dir) m.Dir = -m.Dir;   // stopped: turn round
+            m.X += _col.OutDx;
+            if (Wraps) m.X = Mod(m.X, MapW);
+        }
+    }
+
+    private bool TouchesMork()
+    {
+        int w = L.PlayerW;
+        foreach (var m in _morks[_area])
+        {
+            int dx = m.X - _x, dy = m.Y - _y;
+            if (Wraps) { dx = Near(dx, MapW); dy = Near(dy, MapH); }
+            if (Math.Abs(dx) < w && Math.Abs(dy) < w) return true;
+        }
+        return false;
+    }
+
+    /// <summary>A distance on a wrapping axis, as the shorter way round.</summary>
+    private static int Near(int d, int size)
+    {
+        d = Mod(d, size);
+        return d > size / 2 ? d - size : d;
+    }
+
+    /// <summary>A Mork touch, a fall or the time running out.</summary>
+    private void Hit(bool fall)
+    {
+        if (Debug.Invincible)
+        {
+            if (fall) ToStart();
+            return;
+        }
+        Host.Play(Sfx.Damage);
+        Host.Vibrate(100, 200);
+        if (!Debug.InfiniteLives) _lives--;
+        ToStart();
+        _safe = SafeTicks;
+        if (_lives <= 0)
+        {
+            SetState(State.GameOver);
+            Host.Play(Sfx.GameOver);
+        }
+    }
+
+    // ---- drawing
+
+    public bool Draw(Canvas g)
+    {
+        if (!_rendering) return false;
+        g.SetClip(0, 0, ViewWidth, ViewHeight);
+        g.SetColor(0, 0, 0);
+        g.FillRect(0, 0, ViewWidth, ViewHeight);
+        switch (_state)
+        {
+            case State.Playing:
+            case State.FinalStage:
+                DrawWorld(g);
+                DrawHud(g);
+                DrawHints(g);
+                break;
+            case State.GameOver:
+                g.DrawImage(_gameOver, ScreenX + L.GameOverX, ScreenY + L.GameOverY, TL);
+                break;
+        }
+        return true;
+    }
+
+    /// <summary>Where the screen rectangle sits in the view.</summary>
+    private int ScreenX => (ViewWidth - L.ScreenW) / 2;
+    private int ScreenY => (ViewHeight - L.ScreenH) / 2;
+
+    /// <summary>The map at a camera centred on Miki, then the Morks and Miki over it.</summary>
+    private void DrawWorld(Canvas g)
+    {
+        var (fx, fy, fw, fh) = Tweaks.WideView ? (0, 0, ViewWidth, ViewHeight) : (ScreenX, ScreenY, L.ScreenW, L.ScreenH);
+        int w = L.PlayerW;
+        int dw = Math.Min(fw, MapW), dh = Math.Min(fh, MapH);
+        _drawX = fx + (fw - dw) / 2;
+        _drawY = fy + (fh - dh) / 2;
+        _camX = Camera(_x + w / 2 - dw / 2, MapW - dw);
+        _camY = Camera(_y + w / 2 - dh / 2, MapH - dh);
+        DrawMap(g, _view, Map, _drawX, _drawY, dw, dh, _camX, _camY);
+        foreach (var m in _morks[_area]) DrawSprite(g, 1, m.Frame, m.X, m.Y);
+        DrawSprite(g, 0, _air ? 4 : (_dir < 0 ? 2 : 0) + _walkFrame, _x, _y);
+        g.SetClip(0, 0, ViewWidth, ViewHeight);
+    }
+
+    /// <summary>A camera position: clamped inside the map, or free where the world wraps.</summary>
+    private int Camera(int centred, int max) => max <= 0 ? 0 : Wraps ? centred : Math.Clamp(centred, 0, max);
+
+    private void DrawMap(Canvas g, MapView view, TileLayer layer, int x, int y, int w, int h, int camX, int camY)
+    {
+        view.Show(_tiles, layer, w, h, L.TileW, L.TileH);
+        g.SetClip(x, y, w, h);
+        view.Cache.Draw(g, x, y, w, h, camX, camY);
+    }
+
+    /// <summary>A world-positioned sprite at its place in the last drawn map.</summary>
+    private void DrawSprite(Canvas g, int type, int frame, int wx, int wy)
+    {
+        int sx = wx - _camX, sy = wy - _camY;
+        if (Wraps) { sx = Near(sx, MapW); sy = Near(sy, MapH); }
+        Cell(g, _sprites, frame, type, L.PlayerW, L.PlayerW, _drawX + sx, _drawY + sy);
+    }
+
+    /// <summary>One cell of a sprite sheet, through a clip inside the current one.</summary>
+    private static void Cell(Canvas g, Bitmap sheet, int col, int row, int w, int h, int x, int y)
+    {
+        int cx = g.ClipX, cy = g.ClipY, cw = g.ClipWidth, ch = g.ClipHeight;
+        g.ClipRect(x, y, w, h);
+        g.DrawImage(sheet, x - col * w, y - row * h, TL);
+        g.SetClip(cx, cy, cw, ch);
+    }
+
+    private void DrawHud(Canvas g)
+    {
+        int x = ScreenX, y = ScreenY;
+        DrawNumber(g, _coins, 3, x + L.CoinHudX, y + L.CoinHudY, L.DigitW);
+        DrawNumber(g, _time, 2, x + L.TimeHudX, y + L.TimeHudY, L.TimeDigitW);
+        DrawNumber(g, _lives, 1, x + L.LivesX, y + L.LivesY, L.DigitW);
+    }
+
+    private void DrawNumber(Canvas g, int value, int digits, int x, int y, int spacing)
+    {
+        value = Math.Clamp(value, 0, (int)Math.Pow(10, digits) - 1);
+        for (int i = digits - 1; i >= 0; i--, value /= 10)
+            Cell(g, _digits, value % 10, 0, L.DigitW, _digits.Height, x + i * spacing, y);
+    }
+
+    private void DrawHints(Canvas g)
+    {
+        string key = ActionName?.Invoke(GameAction.Interact) ?? "8";
+        int y = ScreenY + L.TimeHudY + _digits.Height + 4;
+        var shown = Tweaks.StackHintBubbles ? _hints : _hints.TakeLast(1);
+        foreach (int id in shown)
+            y += Bubble(g, Strings.Text(id).Replace("{0}", key), y, 0xffffff) + 2;
+    }
+
+    /// <summary>A text bubble across the screen rectangle at <paramref name="y"/>; returns its height.</summary>
+    protected int Bubble(Canvas g, string text, int y, int rgb)
+    {
+        int lh = g.Metrics.Height(FontKind.Small);
+        var lines = App.Wrap(g, text, L.ScreenW - 16, FontKind.Small);
+        int w = lines.Max(s => g.Metrics.StringWidth(s, FontKind.Small)) + 8, h = lines.Count * lh + 4;
+        int x = ScreenX + (L.ScreenW - w) / 2;
+        g.SetClip(0, 0, ViewWidth, ViewHeight);
+        g.SetColor(rgb >> 16, rgb >> 8, rgb);
+        g.FillRect(x, y, w, h);
+        g.SetColor(0, 0, 0);
+        g.DrawRect(x, y, w, h);
+        g.SetFont(FontKind.Small);
+        for (int i = 0; i < lines.Count; i++) g.DrawString(lines[i], x + 4, y + 2 + i * lh, TL);
+        return h;
+    }
+
+    public void DrawHitboxes(Canvas g)
+    {
+        if (!Debug.ShowHitboxes || _state is not (State.Playing or State.FinalStage) || !_rendering) return;
+        g.SetClip(0, 0, ViewWidth, ViewHeight);
+        g.SetColor(255, 0, 0);
+        foreach (var m in _morks[_area]) HitboxAt(g, m.X, m.Y);
+        g.SetColor(0, 255, 0);
+        HitboxAt(g, _x, _y);
+    }
+
+    private void HitboxAt(Canvas g, int wx, int wy)
+    {
+        int sx = wx - _camX, sy = wy - _camY;
+        if (Wraps) { sx = Near(sx, MapW); sy = Near(sy, MapH); }
+        g.DrawRect(_drawX + sx, _drawY + sy, L.PlayerW, L.PlayerW);
+    }
+
+    public void DrawBackdrop(Canvas g, int frame)
+    {
+        if (!_rendering) return;
+        var main = _layers[Area.Main];
+        int mw = main.Width * L.TileW, mh = main.Height * L.TileH;
+        int w = Math.Min(L.ScreenW, mw), h = Math.Min(L.ScreenH, mh);
+        int x = (L.ScreenW - w) / 2, y = (L.ScreenH - h) / 2;
+        g.SetColor(0, 0, 0);
+        g.FillRect(0, 0, L.ScreenW, L.ScreenH);
+        DrawMap(g, _backdrop, main, x, y, w, h, frame % mw, mh - h);
+        g.SetClip(0, 0, L.ScreenW, L.ScreenH);
+    }
+
+    private sealed class Mork
+    {
+        public int X, Y, Dir = -1, Acc, Ticks, Frame;
+    }
+
+    /// <summary>A tile cache with the size and map it was last set up for.</summary>
+    private sealed class MapView(bool clamp)
+    {
+        public readonly TileCache2 Cache = new() { ClampX = clamp, ClampY = clamp };
+        public int Cols, Rows;
+        public int[] Data;
+
+        public void Show(Bitmap[] tiles, TileLayer layer, int w, int h, int tw, int th)
+        {
+            int cols = Math.Min((w + tw - 1) / tw + 1, layer.Width), rows = Math.Min((h + th - 1) / th + 1, layer.Height);
+            if (cols != Cols || rows != Rows)
+            {
+                Cache.Setup(tiles, cols, rows);
+                (Cols, Rows, Data) = (cols, rows, null);
+            }
+            if (Data != layer.Tiles)
+            {
+                Cache.Attach(layer.Tiles, layer.Width, layer.Height);
+                Data = layer.Tiles;
+            }
+        }
+    }
+}
