@@ -1,0 +1,63 @@
+using DalleVia.Core;
+using DalleVia.Game;
+
+namespace DalleVia.Tests;
+
+/// <summary>Every sound and vibration the program asks for, in order.</summary>
+internal sealed class RecordingHost : IGameHost
+{
+    public readonly List<Sfx> Played = new();
+    public int Vibrations;
+    public void Play(Sfx sound) => Played.Add(sound);
+    public void StopSound() { }
+    public void Vibrate(int frequency, int milliseconds) => Vibrations++;
+}
+
+/// <summary>The program as the desktop joins it: App with the real game over a stand-in JAR.</summary>
+internal sealed class Session
+{
+    public static string Root
+    {
+        get
+        {
+            string dir = AppContext.BaseDirectory;
+            while (!File.Exists(Path.Combine(dir, "DalleVia.sln"))) dir = Path.GetDirectoryName(dir);
+            return dir;
+        }
+    }
+
+    public static string Jar(int game, bool large = true) =>
+        Path.Combine(Root, "JAR", (game == 2 ? "DalleVia2_" : "DalleVia_") + (large ? "176x144" : "128x128") + ".jar");
+
+    public readonly App App;
+    public readonly RecordingHost Host = new();
+    public readonly MemoryStorage Storage = new();
+    public readonly JarAssets Assets;
+
+    public Session(int game, bool large = true, InputBindings bindings = null)
+    {
+        Assets = new JarAssets(Jar(game, large));
+        App = game == 2
+            ? new App(h => new Game2(Assets, h, 7), Assets, Host, Storage, AppInfo.DalleVia2, null, bindings)
+            : new App(h => new Core.Game(Assets, h, 7), Assets, Host, Storage, AppInfo.DalleVia1, null, bindings);
+    }
+
+    public Core.Game Game => (Core.Game)App.Game;
+
+    /// <summary>Title, any key for the menu, then its first entry: New game.</summary>
+    public Session NewGame()
+    {
+        App.Update(20);
+        App.KeyPressed(0, 8);
+        App.KeyPressed(0, 8);
+        return this;
+    }
+
+    public void Tick(int n = 1)
+    {
+        for (int i = 0; i < n; i++) App.Update(20);
+    }
+
+    public void Hold(int key, int action) => App.KeyPressed(key, action);
+    public void Let(int key, int action) => App.KeyReleased(key, action);
+}
