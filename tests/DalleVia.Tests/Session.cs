@@ -58,6 +58,17 @@ internal sealed class Session
         for (int i = 0; i < n; i++) App.Update(20);
     }
 
-    public void Hold(int key, int action) => App.KeyPressed(key, action);
-    public void Let(int key, int action) => App.KeyReleased(key, action);
+    // the logical keys the desktop's InputRouter sends for the default bindings
+    public static readonly (int Key, int Action) Left = (-3, 2), Right = (-4, 5), Jump = (-1, 1),
+        Interact = (-2, 6), Confirm = (-5, 8);
+
+    public void Press((int Key, int Action) k) => App.KeyPressed(k.Key, k.Action);
+    public void Release((int Key, int Action) k) => App.KeyReleased(k.Key, k.Action);
+
+    /// <summary>Ticks until <paramref name="done"/> holds, at most <paramref name="max"/> ticks.</summary>
+    public bool TickUntil(Func<bool> done, int max = 2000)
+    {
+        for (int i = 0; i < max && !done(); i++) App.Update(20);
+        return done();
+    }
 }
