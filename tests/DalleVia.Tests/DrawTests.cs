@@ -69,4 +69,16 @@ public class DrawTests
         Assert.Equal(unchecked((int)0xFF00FF00), At(f, 13, 85));
         Assert.Equal(unchecked((int)0xFF00FF00), At(f, 13 + 16, 85 + 16));
     }
+
+    [Fact]
+    public void A_wipe_closes_black_bands_over_the_view()
+    {
+        var s = new Session(1).NewGame();
+        s.Press(Session.Interact);
+        s.Tick(5);
+        var f = Frame(s);
+        Assert.Equal(Black, At(f, 88, 30));
+        Assert.Equal(Black, At(f, 88, 114));
+        Assert.Equal(Sky, At(f, 150, 60));
+    }
 }

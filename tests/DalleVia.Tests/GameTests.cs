@@ -16,8 +16,9 @@ public class PlayTests
         Assert.Equal(State.Playing, s.Game.CurrentState);
         Assert.Equal(Area.Main, s.Game.CurrentArea);
         Assert.Equal((0, 3), (s.Game.Score, s.Game.Lives));
+        int frame = s.Game.Frame;
         s.Tick(10);
-        Assert.Equal(10, s.Game.Frame);
+        Assert.Equal(frame + 10, s.Game.Frame);
     }
 
     [Fact]
@@ -55,6 +56,7 @@ public class PlayTests
         var s = new Session(1).NewGame();
         s.App.LastDevice = BindingDevice.Gamepad;   // gameplay vibration is for the pad
         s.Press(Interact);                          // the start is Main's PortalA: to the SubArea
+        s.ThroughWipe();
         Assert.Equal(Area.SubArea, s.Game.CurrentArea);
         var start = s.Game.Miki;
         Assert.True(s.TickUntil(() => s.Game.Lives == 2, 400));
@@ -71,6 +73,7 @@ public class PlayTests
         var s = new Session(1).NewGame();
         s.App.Debug.InfiniteLives = true;
         s.Press(Interact);
+        s.ThroughWipe();
         Assert.True(s.TickUntil(() => s.Host.Played.Contains(Sfx.Damage), 400));
         Assert.Equal(3, s.Game.Lives);
         s.App.Debug.Invincible = true;
@@ -139,8 +142,12 @@ public class PlayTests
     {
         var s = new Session(1).NewGame();
         s.Press(Interact);
-        Assert.Equal(Area.SubArea, s.Game.CurrentArea);
+        Assert.Equal(State.WipeOut, s.Game.CurrentState);
+        s.Tick(10);
+        Assert.Equal((State.WipeIn, Area.SubArea), (s.Game.CurrentState, s.Game.CurrentArea));
+        s.ThroughWipe();
         s.Press(Interact);
+        s.ThroughWipe();
         Assert.Equal(Area.Main, s.Game.CurrentArea);
         Assert.Equal(2, s.Host.Played.Count(p => p == Sfx.Transportation));
     }
@@ -170,7 +177,9 @@ public class AdventureTests
         s.App.ToggleDebugMenu();
         s.App.KeyPressed(0, 1);                     // up from the first row: Skip level
         s.App.KeyPressed(0, 8);
-        Assert.Equal((State.FinalStage, Area.Final), (s.Game.CurrentState, s.Game.CurrentArea));
+        Assert.Equal((State.Lord1, Area.Final), (s.Game.CurrentState, s.Game.CurrentArea));
+        s.Press(Session.Confirm);
+        Assert.Equal(State.FinalStage, s.Game.CurrentState);
         s.Press(Session.Right);
         s.Tick(120);                                // dropped in at the left, then against the cage
         int score = s.Game.Score;
@@ -182,6 +191,10 @@ public class AdventureTests
         s.Release(Session.Right);
         int time = s.Game.TimeLeft;
         s.Press(Session.Interact);
+        s.ThroughWipe(State.Lord2);
+        s.Press(Session.Confirm);                   // the Lord's last words, then the outro
+        Assert.Equal((State.Ending, Area.OutroCutscene), (s.Game.CurrentState, s.Game.CurrentArea));
+        s.Press(Session.Confirm);
         s.Tick();
         Assert.True(s.App.InNameEntry);
         Assert.Equal(score + 500 + time * 10, s.Game.Score);

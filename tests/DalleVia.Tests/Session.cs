@@ -45,13 +45,25 @@ internal sealed class Session
     public Core.Game Game => (Core.Game)App.Game;
 
     /// <summary>Title, any key for the menu, then its first entry: New game.</summary>
-    public Session NewGame()
+    public Session Menu()
     {
         App.Update(20);
         App.KeyPressed(0, 8);
         App.KeyPressed(0, 8);
         return this;
     }
+
+    /// <summary>New game, the intro skipped, through the wipe into play.</summary>
+    public Session NewGame()
+    {
+        Menu();
+        Press(Confirm);
+        TickUntil(() => Game.CurrentState == State.Playing, 30);
+        return this;
+    }
+
+    /// <summary>Ticks through a wipe, from its first band to play.</summary>
+    public void ThroughWipe(int then = State.Playing) => TickUntil(() => Game.CurrentState == then, 30);
 
     public void Tick(int n = 1)
     {

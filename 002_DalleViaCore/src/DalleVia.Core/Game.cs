@@ -7,7 +7,7 @@ namespace DalleVia.Core;
 public class Game : INorsalorGame
 {
     private static readonly int[] JumpUp = { -6, -5, -5, -4, -4, -3, -3, -2, -2, -1, -1 };
-    private const int MaxFall = 6, AreaTime = 99, TicksPerSecond = 50, SafeTicks = 50, ScreenTicks = 150;
+    private const int MaxFall = 6, AreaTime = 99, TicksPerSecond = 50, SafeTicks = 50, ScreenTicks = 150, WipeTicks = 10;
     private const int TL = Canvas.Top | Canvas.Left;
 
     protected readonly IAssets Assets;
@@ -36,6 +36,16 @@ public class Game : INorsalorGame
     private int _state, _area, _frame, _stateTicks, _score, _coins, _lives, _time, _timeTicks;
     private bool _wantsQuit;
 
+    // cutscenes and wipes
+    private CutscenePlayer _scene;
+    private Action _sceneEnd;
+    private bool _skipping;
+    private Action _wipeBetween;
+    private int _wipeFrom, _wipeNext;
+    private Sfx? _wipeSound;
+    private Bitmap _snapshot;
+    private List<TextCommand> _snapshotTexts;
+
     public Game(IAssets assets, IGameHost host, long seed)
     {
         Assets = assets;
@@ -49,6 +59,7 @@ public class Game : INorsalorGame
         ViewHeight = L.ScreenH;
         LoadAreas();
         EnterArea(Area.Main);
+        SetState(State.Playing);
     }
 
     // ---- what game 2 changes
@@ -68,6 +79,25 @@ public class Game : INorsalorGame
         var layer = new TileLayer();
         layer.LoadLayer(new DataReader(Assets.ReadResource("level")), area);
         return layer;
+    }
+
+    /// <summary>What a cutscene shows, read off its player.</summary>
+    protected readonly record struct SceneView(bool[] ActorVisible, sbyte[] SpriteType, sbyte[] Frame,
+        short[] ActorX, short[] ActorY, bool[] TextVisible, int CameraX, int CameraY, int BubbleRgb);
+
+    protected virtual void LoadScene(string name) =>
+        (_scene ??= new CutscenePlayer(Assets, new SceneHost(this), 2 * L.TileW, 2 * L.TileW, Strings.TextCount)).Load(name);
+    protected virtual void UpdateScene() => _scene.Update();
+    protected virtual bool SceneFinished => _scene.Finished;
+    protected virtual SceneView Scene => new(_scene.ActorVisible, _scene.SpriteType, _scene.Frame,
+        _scene.ActorX, _scene.ActorY, _scene.TextVisible, _scene.CameraX, _scene.CameraY, 0xffffff);
+
+    /// <summary>The players' sounds reach the host, except while a skipped scene is run to its end.</summary>
+    protected sealed class SceneHost(Game game) : IGameHost
+    {
+        public void Play(Sfx sound) { if (!game._skipping) game.Host.Play(sound); }
+        public void StopSound() => game.Host.StopSound();
+        public void Vibrate(int frequency, int milliseconds) { if (!game._skipping) game.Host.Vibrate(frequency, milliseconds); }
     }
 
     // ---- INorsalorGame
@@ -146,10 +176,17 @@ public class Game : INorsalorGame
 
     public void ChooseMode(int index) => BeginAdventure();
 
-    private void BeginAdventure() => EnterArea(Area.Main);
+    /// <summary>The intro, then a wipe into Main.</summary>
+    private void BeginAdventure()
+    {
+        Host.Play(Sfx.OnceUponATime);
+        StartScene(Area.IntroCutscene, "intro", State.Cutscene,
+            () => Wipe(() => EnterArea(Area.Main), State.Playing, Sfx.GameStart));
+    }
 
     public void Update(int dt, int totalMs)
     {
+        if (_wantsQuit) return;   // over: the program takes the score
         _frame++;
         _stateTicks++;
         switch (_state)
@@ -158,29 +195,83 @@ public class Game : INorsalorGame
             case State.FinalStage:
                 Play();
                 break;
+            case State.Cutscene:
+            case State.Ending:
+                UpdateScene();
+                if (SceneFinished) _sceneEnd();
+                break;
+            case State.WipeOut:
+                if (_stateTicks < WipeTicks) break;
+                _wipeBetween();
+                SetState(State.WipeIn);
+                _snapshot = null;
+                break;
+            case State.WipeIn:
+                if (_stateTicks < WipeTicks) break;
+                SetState(_wipeNext);
+                if (_wipeSound is Sfx sound) Host.Play(sound);
+                break;
+            case State.Lord1:
+            case State.Lord2:
             case State.GameOver:
-                if (_stateTicks >= ScreenTicks) _wantsQuit = true;
+                if (_stateTicks >= ScreenTicks) Confirm();
                 break;
         }
+    }
+
+    /// <summary>Confirm, or the time up, on a screen that waits for it.</summary>
+    private void Confirm()
+    {
+        switch (_state)
+        {
+            case State.Cutscene:
+            case State.Ending:
+                _skipping = true;
+                while (!SceneFinished) UpdateScene();
+                _skipping = false;
+                _sceneEnd();
+                break;
+            case State.Lord1:
+                SetState(State.FinalStage);
+                break;
+            case State.Lord2:
+                Host.Play(Sfx.GameEnd);
+                StartScene(Area.OutroCutscene, "outro", State.Ending, Finish);
+                break;
+            case State.GameOver:
+                _wantsQuit = true;
+                break;
+        }
+    }
+
+    private void StartScene(int area, string script, int state, Action atEnd)
+    {
+        _area = area;
+        LoadScene(script);
+        _sceneEnd = atEnd;
+        SetState(state);
+    }
+
+    /// <summary>Bands close over the view, <paramref name="between"/> runs, they open on <paramref name="next"/>.</summary>
+    private void Wipe(Action between, int next, Sfx? sound)
+    {
+        _wipeFrom = _state;
+        (_wipeBetween, _wipeNext, _wipeSound) = (between, next, sound);
+        SetState(State.WipeOut);
+        _snapshot = null;
     }
 
     public void KeyPressed(int key, int action)
     {
         _held.Press(key, action);
-        bool confirm = action == 8 || key == '5';
-        switch (_state)
+        if (_state is State.Playing or State.FinalStage)
         {
-            case State.Playing:
-            case State.FinalStage:
-                if (action == 1 || key == '2') Jump(0);
-                else if (key == '1') Jump(-2);
-                else if (key == '3') Jump(2);
-                else if (action == 6 || key == '8') Interact();
-                break;
-            case State.GameOver:
-                if (confirm) _wantsQuit = true;
-                break;
+            if (action == 1 || key == '2') Jump(0);
+            else if (key == '1') Jump(-2);
+            else if (key == '3') Jump(2);
+            else if (action == 6 || key == '8') Interact();
         }
+        else if (action == 8 || key == '5') Confirm();
     }
 
     public void KeyReleased(int key, int action) => _held.Release(key);
@@ -190,8 +281,18 @@ public class Game : INorsalorGame
     public void DebugSkipLevel()
     {
         if (_state is not (State.Playing or State.FinalStage)) return;
-        if (_area == Area.Final) Finish();
-        else EnterArea(Area.Final);
+        if (_area == Area.Final) ShowLord(State.Lord2);
+        else
+        {
+            EnterArea(Area.Final);
+            ShowLord(State.Lord1);
+        }
+    }
+
+    private void ShowLord(int state)
+    {
+        SetState(state);
+        Host.Play(Sfx.Lord);
     }
 
     public void BonusPointer(int x, int y, bool click) { }
@@ -214,7 +315,8 @@ public class Game : INorsalorGame
         }
     }
 
-    private TileLayer Map => _layers[_area];
+    /// <summary>The current area's map; the intro plays on Main's, the outro on Final's.</summary>
+    private TileLayer Map => _layers[_area switch { Area.IntroCutscene => Area.Main, Area.OutroCutscene => Area.Final, _ => _area }];
     private int MapW => Map.Width * L.TileW;
     private int MapH => Map.Height * L.TileH;
 
@@ -228,7 +330,6 @@ public class Game : INorsalorGame
         _timeTicks = 0;
         _hints.Clear();
         ToStart();
-        SetState(area == Area.Final ? State.FinalStage : State.Playing);
     }
 
     private void SetState(int state)
@@ -258,7 +359,7 @@ public class Game : INorsalorGame
         _y = (ty + 1) * L.TileH - L.PlayerW - 1;
     }
 
-    private void SetTile(int tx, int ty, int tile)
+    protected void SetTile(int tx, int ty, int tile)
     {
         Map.Set(tx, ty, tile);
         foreach (var view in new[] { _view, _backdrop })
@@ -394,8 +495,13 @@ public class Game : INorsalorGame
                 case Tile.Key:
                     SetTile(tx, ty, KeyTakenTile);
                     Host.Play(Sfx.Key);
-                    OpenGates();
-                    break;
+                    int resume = _state;
+                    StartScene(_area, "gate", State.Cutscene, () =>
+                    {
+                        OpenGates();
+                        SetState(resume);
+                    });
+                    return;
             }
     }
 
@@ -425,13 +531,14 @@ public class Game : INorsalorGame
         if (tile == Tile.PortalA && _area != Area.Final)
         {
             Host.Play(Sfx.Transportation);
-            EnterArea(_area == Area.Main ? Area.SubArea : Area.Main);
+            int other = _area == Area.Main ? Area.SubArea : Area.Main;
+            Wipe(() => EnterArea(other), State.Playing, null);
         }
         else if (tile == Tile.PortalB)
         {
             Host.Play(Sfx.Transportation);
-            if (_area == Area.Final) Finish();
-            else EnterArea(Area.Final);
+            if (_area == Area.Final) Wipe(() => { }, State.Lord2, Sfx.Lord);
+            else Wipe(() => EnterArea(Area.Final), State.Lord1, Sfx.Lord);
         }
         else if (CageBeside() is { } cage)
         {
@@ -523,42 +630,89 @@ public class Game : INorsalorGame
     public bool Draw(Canvas g)
     {
         if (!_rendering) return false;
+        if (_state is State.WipeOut or State.WipeIn) DrawWipe(g);
+        else DrawScene(g, _state);
+        return true;
+    }
+
+    private void DrawScene(Canvas g, int state)
+    {
         g.SetClip(0, 0, ViewWidth, ViewHeight);
         g.SetColor(0, 0, 0);
         g.FillRect(0, 0, ViewWidth, ViewHeight);
-        switch (_state)
+        int w = L.PlayerW;
+        switch (state)
         {
             case State.Playing:
             case State.FinalStage:
-                DrawWorld(g);
+                DrawWorld(g, _x + w / 2, _y + w / 2);
+                foreach (var m in _morks[_area]) DrawSprite(g, 1, m.Frame, m.X, m.Y);
+                DrawSprite(g, 0, _air ? 4 : (_dir < 0 ? 2 : 0) + _walkFrame, _x, _y);
                 DrawHud(g);
                 DrawHints(g);
+                break;
+            case State.Cutscene:
+            case State.Ending:
+                var scene = Scene;
+                DrawWorld(g, scene.CameraX + L.ScreenW / 2, scene.CameraY + L.ScreenH / 2);
+                for (int i = 0; i < scene.ActorVisible.Length; i++)
+                    if (scene.ActorVisible[i]) DrawSprite(g, scene.SpriteType[i], scene.Frame[i], scene.ActorX[i], scene.ActorY[i]);
+                int y = ScreenY + 4;
+                for (int id = 0; id < scene.TextVisible.Length; id++)
+                    if (scene.TextVisible[id]) y += Bubble(g, Strings.Text(id), y, scene.BubbleRgb) + 2;
+                break;
+            case State.Lord1:
+            case State.Lord2:
+                int frame = state == State.Lord1 ? 0 : 1, top = ScreenY + 16;
+                Cell(g, _lord, frame, 0, L.LordFrameW, _lord.Height, ScreenX + (L.ScreenW - L.LordFrameW) / 2, top);
+                Bubble(g, Strings.Text(11 + frame), top + _lord.Height + 8, 0xffffff);
                 break;
             case State.GameOver:
                 g.DrawImage(_gameOver, ScreenX + L.GameOverX, ScreenY + L.GameOverY, TL);
                 break;
         }
-        return true;
+        g.SetClip(0, 0, ViewWidth, ViewHeight);
+    }
+
+    /// <summary>Black bands closing over the scene the wipe leaves, or opening on the one it brings,
+    /// drawn live or, with <see cref="EngineTweaks.FullWipeSnapshot"/>, over a copy of that frame.</summary>
+    private void DrawWipe(Canvas g)
+    {
+        int shown = _state == State.WipeOut ? _wipeFrom : _wipeNext;
+        if (!Tweaks.FullWipeSnapshot) DrawScene(g, shown);
+        else if (_snapshot == null)
+        {
+            DrawScene(g, shown);
+            _snapshot = new Bitmap(g.Target.Width, g.Target.Height, (int[])g.Target.Pixels.Clone());
+            _snapshotTexts = g.Texts.ToList();
+        }
+        else
+        {
+            g.DrawImage(_snapshot, 0, 0, TL);
+            g.Texts.AddRange(_snapshotTexts);
+        }
+        int closed = _state == State.WipeOut ? _stateTicks : WipeTicks - _stateTicks;
+        int band = ViewHeight / 2 * closed / WipeTicks;
+        g.SetColor(0, 0, 0);
+        g.FillRect(0, 0, ViewWidth, band);
+        g.FillRect(0, ViewHeight - band, ViewWidth, band);
     }
 
     /// <summary>Where the screen rectangle sits in the view.</summary>
     private int ScreenX => (ViewWidth - L.ScreenW) / 2;
     private int ScreenY => (ViewHeight - L.ScreenH) / 2;
 
-    /// <summary>The map at a camera centred on Miki, then the Morks and Miki over it.</summary>
-    private void DrawWorld(Canvas g)
+    /// <summary>The area's map filling its part of the view, with the camera centred on (cx, cy), clipped
+    /// for the sprites drawn over it.</summary>
+    private void DrawWorld(Canvas g, int cx, int cy)
     {
         var (fx, fy, fw, fh) = Tweaks.WideView ? (0, 0, ViewWidth, ViewHeight) : (ScreenX, ScreenY, L.ScreenW, L.ScreenH);
-        int w = L.PlayerW;
         int dw = Math.Min(fw, MapW), dh = Math.Min(fh, MapH);
         _drawX = fx + (fw - dw) / 2;
         _drawY = fy + (fh - dh) / 2;
-        _camX = Camera(_x + w / 2 - dw / 2, MapW - dw);
-        _camY = Camera(_y + w / 2 - dh / 2, MapH - dh);
+        _camX = Camera(cx - dw / 2, MapW - dw);
+        _camY = Camera(cy - dh / 2, MapH - dh);
         DrawMap(g, _view, Map, _drawX, _drawY, dw, dh, _camX, _camY);
-        foreach (var m in _morks[_area]) DrawSprite(g, 1, m.Frame, m.X, m.Y);
-        DrawSprite(g, 0, _air ? 4 : (_dir < 0 ? 2 : 0) + _walkFrame, _x, _y);
-        g.SetClip(0, 0, ViewWidth, ViewHeight);
     }
 
     /// <summary>A camera position: clamped inside the map, or free where the world wraps.</summary>

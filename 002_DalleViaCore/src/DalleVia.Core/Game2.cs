@@ -17,6 +17,16 @@ public class Game2 : Game
     protected override int OpenGateTile(int gate) => Tile2.GateOpenTL + gate - Tile2.GateTL;
     protected override ITileCollision NewCollision() => new TileCollision2();
 
+    private CutscenePlayer2 _scene;
+
+    protected override void LoadScene(string name) =>
+        (_scene ??= new CutscenePlayer2(Assets, new SceneHost(this), Strings.TextCount, SetTile)
+            { ScaleX = 2 * L.TileW, ScaleY = 2 * L.TileW }).Load(name);
+    protected override void UpdateScene() => _scene.Update();
+    protected override bool SceneFinished => _scene.Finished;
+    protected override SceneView Scene => new(_scene.ActorVisible, _scene.SpriteType, _scene.Frame, _scene.ActorX,
+        _scene.ActorY, _scene.TextVisible, _scene.CameraX, _scene.CameraY, _scene.BubbleR << 16 | _scene.BubbleG << 8 | _scene.BubbleB);
+
     protected override TileLayer LoadLayer(int area)
     {
         var layer = new TileLayer();
