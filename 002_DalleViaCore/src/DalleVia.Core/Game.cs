@@ -46,6 +46,13 @@ public class Game : INorsalorGame
     private Bitmap _snapshot;
     private List<TextCommand> _snapshotTexts;
 
+    // the bonus game: [col, row] 0 empty, 1 Miki's orb, 2 the opponent's
+    private const int BonusFallTicks = 3, BonusThinkTicks = 25, BonusEndTicks = 100;
+    private int[,] _board;
+    private int _cursor, _dropCol, _dropRow, _dropTo, _endText = -1;
+    private readonly int[] _orbsLeft = new int[3];
+    private JavaRandom _random;
+
     public Game(IAssets assets, IGameHost host, long seed)
     {
         Assets = assets;
@@ -122,6 +129,7 @@ public class Game : INorsalorGame
     internal int TimeLeft => _time;
     internal (int X, int Y) Miki => (_x, _y);
     internal TileLayer Layer(int area) => _layers[area];
+    internal int[,] Board => _board;
 
     public void SetView(int w, int h)
     {
@@ -171,10 +179,16 @@ public class Game : INorsalorGame
         _wantsQuit = false;
         _held.Clear();
         LoadAreas();
-        BeginAdventure();
+        if (BonusUnlocked) SetState(State.ModeMenu);
+        else BeginAdventure();
     }
 
-    public void ChooseMode(int index) => BeginAdventure();
+    public void ChooseMode(int index)
+    {
+        if (_state != State.ModeMenu) return;
+        if (index == 1) StartBonus();
+        else BeginAdventure();
+    }
 
     /// <summary>The intro, then a wipe into Main.</summary>
     private void BeginAdventure()
@@ -215,6 +229,14 @@ public class Game : INorsalorGame
             case State.Lord2:
             case State.GameOver:
                 if (_stateTicks >= ScreenTicks) Confirm();
+                break;
+            case State.BonusAnimating:
+            case State.BonusAiMoving:
+                if (_endText >= 0) { if (_stateTicks >= BonusEndTicks) _wantsQuit = true; }
+                else if (_stateTicks % BonusFallTicks == 0 && ++_dropRow >= _dropTo) Landed();
+                break;
+            case State.BonusAiThinking:
+                if (_stateTicks >= BonusThinkTicks) Drop(OpponentColumn(), 2);
                 break;
         }
     }
@@ -271,6 +293,12 @@ public class Game : INorsalorGame
             else if (key == '3') Jump(2);
             else if (action == 6 || key == '8') Interact();
         }
+        else if (_state == State.BonusPlayerTurn)
+        {
+            if (action == 2 || key == '4') _cursor = Math.Max(_cursor - 1, 0);
+            else if (action == 5 || key == '6') _cursor = Math.Min(_cursor + 1, BoardCols - 1);
+            else if (action == 8 || key == '5') Drop(_cursor, 1);
+        }
         else if (action == 8 || key == '5') Confirm();
     }
 
@@ -280,6 +308,11 @@ public class Game : INorsalorGame
 
     public void DebugSkipLevel()
     {
+        if (_state is >= State.BonusPlayerTurn and <= State.BonusAiMoving)
+        {
+            if (_endText < 0) EndBonus();
+            return;
+        }
         if (_state is not (State.Playing or State.FinalStage)) return;
         if (_area == Area.Final) ShowLord(State.Lord2);
         else
@@ -295,7 +328,111 @@ public class Game : INorsalorGame
         Host.Play(Sfx.Lord);
     }
 
-    public void BonusPointer(int x, int y, bool click) { }
+    public void BonusPointer(int x, int y, bool click)
+    {
+        if (_state != State.BonusPlayerTurn || x < BoardX || x >= BoardX + BoardCols * L.CellW) return;
+        _cursor = (x - BoardX) / L.CellW;
+        if (click) Drop(_cursor, 1);
+    }
+
+    // ---- the bonus game: four in a row against the opponent
+
+    private int BoardCols => (L.RightBarX - L.LeftBarX - L.BarW) / L.CellW;
+    private int BoardRows => (L.ScreenH - L.BarStripH) / L.CellH;
+    /// <summary>The board's corner in the screen, centred between the bars.</summary>
+    private int BoardX => L.LeftBarX + L.BarW + (L.RightBarX - L.LeftBarX - L.BarW - BoardCols * L.CellW) / 2;
+    private int BoardY => L.BarStripH + (L.ScreenH - L.BarStripH - BoardRows * L.CellH) / 2;
+
+    private void StartBonus()
+    {
+        _board = new int[BoardCols, BoardRows];
+        _orbsLeft[1] = (BoardCols * BoardRows + 1) / 2;
+        _orbsLeft[2] = BoardCols * BoardRows / 2;
+        _cursor = BoardCols / 2;
+        _endText = -1;
+        _random = new JavaRandom(Seed);
+        SetState(State.BonusPlayerTurn);
+    }
+
+    /// <summary>The lowest free row of a column, or -1 when it is full.</summary>
+    private int FreeRow(int col)
+    {
+        for (int r = BoardRows - 1; r >= 0; r--)
+            if (_board[col, r] == 0) return r;
+        return -1;
+    }
+
+    private void Drop(int col, int side)
+    {
+        if (FreeRow(col) < 0) return;
+        Host.Play(Sfx.Coin);
+        (_dropCol, _dropRow, _dropTo) = (col, 0, FreeRow(col));
+        _orbsLeft[side]--;
+        SetState(side == 1 ? State.BonusAnimating : State.BonusAiMoving);
+        if (_dropTo == 0) Landed();
+    }
+
+    /// <summary>The falling orb is in place: a win, a full board, or the other side's turn.</summary>
+    private void Landed()
+    {
+        int side = _state == State.BonusAnimating ? 1 : 2;
+        _board[_dropCol, _dropTo] = side;
+        if (FourFrom(_dropCol, _dropTo)) EndBonus(side);
+        else if (Enumerable.Range(0, BoardCols).All(c => FreeRow(c) < 0)) EndBonus();
+        else SetState(side == 1 ? State.BonusAiThinking : State.BonusPlayerTurn);
+    }
+
+    /// <summary>Whether the orb at (col, row) stands in four of its side in a row, any direction.</summary>
+    private bool FourFrom(int col, int row)
+    {
+        int side = _board[col, row];
+        foreach (var (dx, dy) in new[] { (1, 0), (0, 1), (1, 1), (1, -1) })
+        {
+            int n = 1;
+            foreach (int sign in new[] { 1, -1 })
+                for (int c = col + sign * dx, r = row + sign * dy;
+                     c >= 0 && c < BoardCols && r >= 0 && r < BoardRows && _board[c, r] == side;
+                     c += sign * dx, r += sign * dy)
+                    n++;
+            if (n >= 4) return true;
+        }
+        return false;
+    }
+
+    /// <summary>A column where <paramref name="side"/>'s next orb would make four, or -1.</summary>
+    private int Winning(int side)
+    {
+        for (int c = 0; c < BoardCols; c++)
+        {
+            int r = FreeRow(c);
+            if (r < 0) continue;
+            _board[c, r] = side;
+            bool four = FourFrom(c, r);
+            _board[c, r] = 0;
+            if (four) return c;
+        }
+        return -1;
+    }
+
+    /// <summary>The opponent wins where it can, else blocks Miki, else takes a random free column.</summary>
+    private int OpponentColumn()
+    {
+        int col = Winning(2);
+        if (col < 0) col = Winning(1);
+        if (col >= 0) return col;
+        var free = Enumerable.Range(0, BoardCols).Where(c => FreeRow(c) >= 0).ToList();
+        return free[(int)((uint)_random.NextInt() % (uint)free.Count)];
+    }
+
+    /// <summary>The end: won by a side (1 Miki, 2 the opponent), or a draw.</summary>
+    private void EndBonus(int winner = 0)
+    {
+        _endText = winner switch { 1 => 16, 2 => 17, _ => 18 };
+        _score = winner switch { 1 => 1000 + 100 * _orbsLeft[1], 2 => 0, _ => 500 };
+        Host.Play(winner switch { 1 => Sfx.Bonus, 2 => Sfx.GameOver, _ => Sfx.Coin });
+        if (_state is not (State.BonusAnimating or State.BonusAiMoving)) SetState(State.BonusAnimating);
+        _stateTicks = 0;
+    }
 
     // ---- areas
 
@@ -670,9 +807,43 @@ public class Game : INorsalorGame
             case State.GameOver:
                 g.DrawImage(_gameOver, ScreenX + L.GameOverX, ScreenY + L.GameOverY, TL);
                 break;
+            case >= State.BonusPlayerTurn and <= State.BonusAiMoving:
+                DrawBoard(g);
+                break;
         }
         g.SetClip(0, 0, ViewWidth, ViewHeight);
     }
+
+    private void DrawBoard(Canvas g)
+    {
+        int sx = ScreenX, sy = ScreenY, bx = sx + BoardX, by = sy + BoardY;
+        g.SetClip(sx, sy, L.ScreenW, L.ScreenH);
+        g.SetColor(0x20, 0x40, 0xa0);
+        g.FillRect(bx, by, BoardCols * L.CellW, BoardRows * L.CellH);
+        g.SetColor(0x10, 0x20, 0x60);
+        for (int c = 0; c < BoardCols; c++)
+            for (int r = 0; r < BoardRows; r++)
+                g.DrawRect(bx + c * L.CellW, by + r * L.CellH, L.CellW - 1, L.CellH - 1);
+        if (_state == State.BonusPlayerTurn)
+        {
+            g.SetColor(255, 255, 255);
+            g.DrawRect(bx + _cursor * L.CellW, by, L.CellW - 1, BoardRows * L.CellH - 1);
+        }
+        for (int c = 0; c < BoardCols; c++)
+            for (int r = 0; r < BoardRows; r++)
+                if (_board[c, r] != 0) DrawOrb(g, _board[c, r], c, r);
+        if (_state is State.BonusAnimating or State.BonusAiMoving && _endText < 0)
+            DrawOrb(g, _state == State.BonusAnimating ? 1 : 2, _dropCol, _dropRow);
+        g.SetColor(0xe0, 0x20, 0x20);
+        g.FillRect(sx + L.LeftBarX, sy + L.BarStripH, L.BarW, _orbsLeft[1] * L.OrbH);
+        g.SetColor(0xf0, 0xe0, 0x20);
+        g.FillRect(sx + L.RightBarX, sy + L.BarStripH, L.BarW, _orbsLeft[2] * L.OrbH);
+        if (_endText >= 0) Bubble(g, Strings.Text(_endText), sy + L.ScreenH / 2 - 8, 0xffffff);
+    }
+
+    private void DrawOrb(Canvas g, int side, int col, int row) =>
+        Cell(g, _orbs, side - 1, 0, L.OrbW, L.OrbH, ScreenX + BoardX + col * L.CellW + (L.CellW - L.OrbW) / 2,
+            ScreenY + BoardY + row * L.CellH + (L.CellH - L.OrbH) / 2);
 
     /// <summary>Black bands closing over the scene the wipe leaves, or opening on the one it brings,
     /// drawn live or, with <see cref="EngineTweaks.FullWipeSnapshot"/>, over a copy of that frame.</summary>
