@@ -13,18 +13,40 @@ public sealed class DesktopTests : IDisposable
     [Fact]
     public void A_key_rebound_in_the_controls_reaches_the_game_as_its_action()
     {
-        var s = new Session(1).NewGame();
-        s.App.Bindings.Set(BindingDevice.Keyboard, GameAction.Jump, 0, "K");
+        var s = new Session(1);
         var router = new InputRouter(new AppTarget(s.App));
+        void Tap(string key, int times = 1)
+        {
+            for (int i = 0; i < times; i++)
+            {
+                router.Press(BindingDevice.Keyboard, key, 0);
+                router.Release(BindingDevice.Keyboard, key);
+            }
+        }
+        s.Tick();
+        Tap("Enter");                               // the title's menu
+        Tap("Down", 3);
+        Tap("Enter");                               // Options
+        Tap("Down", 8);
+        Tap("Enter");                               // Keyboard keys
+        Tap("Down", 2);
+        Tap("Enter");                               // Jump, first slot: listening
+        Tap("K");
+        Assert.Equal("K", s.App.Bindings.Get(BindingDevice.Keyboard, GameAction.Jump, 0));
+        Tap("Escape", 2);                           // back to the menu
+        Tap("Enter");                               // New game
+        Tap("Enter");                               // the intro skipped
+        s.ThroughWipe();
         int y = s.Game.Miki.Y;
-        router.Press(BindingDevice.Keyboard, "K", 0);
+        router.Press(BindingDevice.Keyboard, "K", 1);
         s.Tick(4);
         Assert.True(s.Game.Miki.Y < y);
-        router.Release(BindingDevice.Keyboard, "K");
 
         // in the menus the pad's A selects
-        s.App.Back();
-        router.Press(BindingDevice.Gamepad, "A", 1);
+        router.Release(BindingDevice.Keyboard, "K");
+        Tap("Escape");
+        Assert.True(s.App.DebugMenuOpen);
+        router.Press(BindingDevice.Gamepad, "A", 2);
         Assert.False(s.App.DebugMenuOpen);          // its first entry, Continue, was chosen
     }
 
