@@ -899,9 +899,16 @@ public class Game : INorsalorGame
     /// <summary>A world-positioned sprite at its place in the last drawn map.</summary>
     private void DrawSprite(Canvas g, int type, int frame, int wx, int wy)
     {
+        var (x, y) = InView(wx, wy);
+        Cell(g, _sprites, frame, type, L.PlayerW, L.PlayerW, x, y);
+    }
+
+    /// <summary>Where a world position shows in the view, as the last frame placed the map.</summary>
+    private (int X, int Y) InView(int wx, int wy)
+    {
         int sx = wx - _camX, sy = wy - _camY;
         if (Wraps) { sx = Near(sx, MapW); sy = Near(sy, MapH); }
-        Cell(g, _sprites, frame, type, L.PlayerW, L.PlayerW, _drawX + sx, _drawY + sy);
+        return (_drawX + sx, _drawY + sy);
     }
 
     /// <summary>One cell of a sprite sheet, through a clip inside the current one.</summary>
@@ -966,9 +973,8 @@ public class Game : INorsalorGame
 
     private void HitboxAt(Canvas g, int wx, int wy)
     {
-        int sx = wx - _camX, sy = wy - _camY;
-        if (Wraps) { sx = Near(sx, MapW); sy = Near(sy, MapH); }
-        g.DrawRect(_drawX + sx, _drawY + sy, L.PlayerW, L.PlayerW);
+        var (x, y) = InView(wx, wy);
+        g.DrawRect(x, y, L.PlayerW, L.PlayerW);
     }
 
     public void DrawBackdrop(Canvas g, int frame)
