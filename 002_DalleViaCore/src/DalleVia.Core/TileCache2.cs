@@ -59,16 +59,15 @@ namespace DalleVia.Core
             if (ClampY && mapY + cntH > _mapH) cntH--;
 
             int drawY = y;
-            int dataRow = mapX + mapY * _mapW;
             for (int h = 0; h < cntH; h++)
             {
-                int drawX = x, idx = dataRow;
+                int drawX = x;
                 for (int w = 0; w < cntW; w++)
                 {
                     g.DrawImage(_tiles[_data[(mapX + w) % _mapW + (mapY + h) % _mapH * _mapW]], drawX, drawY, 20);
-                    drawX += _tileW; idx++;
+                    drawX += _tileW;
                 }
-                drawY += _tileH; dataRow += _mapW;
+                drawY += _tileH;
             }
         }
 
