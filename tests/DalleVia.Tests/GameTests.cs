@@ -120,6 +120,25 @@ public class PlayTests
     }
 
     [Fact]
+    public void Game_2s_collision_finds_the_wall_across_the_seam()
+    {
+        // a 4 x 3 map of 8 px tiles with one wall, and an 8 px box moving 2 px towards it through an edge
+        int OutAcross(int wall, int x, int y, int dx, int dy)
+        {
+            var map = new int[12];
+            map[wall] = 1;
+            var col = new TileCollision2();
+            col.Setup(map, 4, 3, 8, 8, new[] { 0, 1 });
+            col.Move(x, y, 8, 8, dx, dy);
+            return dy != 0 ? col.OutDy : col.OutDx;
+        }
+        Assert.Equal(0, OutAcross(wall: 3, x: 0, y: 0, dx: -2, dy: 0));     // left of column 0: column 3
+        Assert.Equal(0, OutAcross(wall: 8, x: 24, y: 16, dx: 2, dy: 0));    // right of column 3: column 0, same row
+        Assert.Equal(0, OutAcross(wall: 8, x: 0, y: 0, dx: 0, dy: -2));     // above row 0: row 2
+        Assert.Equal(0, OutAcross(wall: 4, x: 31, y: 0, dx: 2, dy: 2));     // a fall while crossing the right edge
+    }
+
+    [Fact]
     public void Losing_the_last_life_ends_in_game_over_and_the_name_entry()
     {
         var s = new Session(1).NewGame();

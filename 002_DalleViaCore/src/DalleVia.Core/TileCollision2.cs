@@ -40,12 +40,13 @@ namespace DalleVia.Core
             {
                 tileX = x; tileXTo = x + dx;
                 if (dx > 0) { tileX += w; tileXTo += w; }
+                else if (tileXTo < 0) tileXTo -= _tileW - 1;   // rounds down: left of column 0 is column -1
                 tileX /= _tileW; tileXTo /= _tileW;
                 if ((tileX >>= shift) != (tileXTo >>= shift))
                 {
                     tileY = (y / _tileH) >> shift;
                     maxTileY = ((y + h) / _tileH) >> shift;
-                    dTile = tileXTo + tileY * _mapW;
+                    dTile = (tileXTo + _mapW) % _mapW + tileY * _mapW;
                     for (; tileY <= maxTileY; tileY++)
                     {
                         int flags = _flags[_map[dTile]];
@@ -62,13 +63,14 @@ namespace DalleVia.Core
             {
                 tileX = y; tileXTo = y + dy;
                 if (dy > 0) { tileX += h; tileXTo += h; }
+                else if (tileXTo < 0) tileXTo -= _tileH - 1;   // rounds down: above row 0 is row -1
                 tileX /= _tileH; tileXTo /= _tileH;
                 if ((tileX >>= shift) != (tileXTo >>= shift))
                 {
-                    tileY = (x + OutDx) / _tileW >> shift;
-                    maxTileY = ((x + OutDx + w) / _tileW >> shift);
-                    dTile = tileY + tileXTo * _mapW;
-                    int dCol = tileY;
+                    tileY = (x + OutDx + pxW) / _tileW >> shift;   // a map width on, so past either edge stays positive
+                    maxTileY = ((x + OutDx + pxW + w) / _tileW >> shift);
+                    dTile = tileY % _mapW + (tileXTo + _mapH) % _mapH * _mapW;
+                    int dCol = tileY % _mapW;
                     for (; tileY <= maxTileY; tileY++)
                     {
                         if (dTile >= _map.Length) dTile %= _map.Length;
