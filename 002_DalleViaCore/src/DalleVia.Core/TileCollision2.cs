@@ -69,7 +69,7 @@ namespace DalleVia.Core
                 {
                     tileY = (x + OutDx + pxW) / _tileW >> shift;   // a map width on, so past either edge stays positive
                     maxTileY = ((x + OutDx + pxW + w) / _tileW >> shift);
-                    dTile = tileY % _mapW + (tileXTo + _mapH) % _mapH * _mapW;
+                    dTile = tileY % _mapW + (tileXTo + _mapH) * _mapW;   // a map height on: the loop's wrap brings it back
                     int dCol = tileY % _mapW;
                     for (; tileY <= maxTileY; tileY++)
                     {
