@@ -193,7 +193,7 @@ namespace DalleVia.Core
 
         /// <summary>The label the menu uses for the settings form.</summary>
         private const string OptionsLabel = "Options";
-        private const int TL = 20;
+        private const int TL = Canvas.Top | Canvas.Left;
         private List<TextCommand> _gameTexts = new();
 
         /// <summary>The assets this program draws from.</summary>
@@ -213,8 +213,9 @@ namespace DalleVia.Core
             {
                 if (_debugOpen || _screen != Screen.Game || _menuOpen) return InputContext.Menu;
                 int state = _game.CurrentState;
-                if (state == 21) return InputContext.Menu;
-                if (state == 20 || state == 12 || state >= 22 && state <= 25) return InputContext.Scene;
+                if (state == State.ModeMenu) return InputContext.Menu;
+                if (state == State.Cutscene || state == State.Ending || state >= State.BonusPlayerTurn && state <= State.BonusAiMoving)
+                    return InputContext.Scene;
                 return InputContext.Gameplay;
             }
         }
@@ -361,7 +362,7 @@ namespace DalleVia.Core
                     break;
                 case Screen.Game:
                     if (_menuOpen) MenuKey(key, action);
-                    else if (_game.CurrentState == 21) ModeListKey(key, action);
+                    else if (_game.CurrentState == State.ModeMenu) ModeListKey(key, action);
                     else _game.KeyPressed(key, action);
                     break;
                 case Screen.Help:
@@ -395,7 +396,7 @@ namespace DalleVia.Core
                 if (!wasCleared) CloseForm();
                 return;
             }
-            if (_screen == Screen.Game && !_menuOpen && !_debugOpen && _game.CurrentState != 21)
+            if (_screen == Screen.Game && !_menuOpen && !_debugOpen && _game.CurrentState != State.ModeMenu)
                 _game.KeyReleased(key, action);
         }
 
@@ -430,7 +431,7 @@ namespace DalleVia.Core
         public void TextInput(char c)
         {
             if (_screen != Screen.NameEntry || c < 32 || c > 126) return;
-            if (_name.Length < 8) _name += c;
+            if (_name.Length < Layout.NameMaxLen) _name += c;
         }
 
         public void Backspace()
@@ -444,11 +445,11 @@ namespace DalleVia.Core
         {
             if (_screen != Screen.NameEntry) return;
             _scoreHighlight = Math.Max(0, _hof.Insert(0, _name, _pendingScore));
-            _save.HighScores = _hof.Export(0).Select(e => new ScoreEntry { Name = e.Item1, Score = e.Item2 }).ToList();
+            _save.HighScores = _hof.Export(0).Select(e => new ScoreEntry { Name = e.Name, Score = e.Score }).ToList();
             _storage.Save(_save);
             _formReturn = Screen.Title;
-            this._formReopensMenu = false;
-            this._scroll = 0;
+            _formReopensMenu = false;
+            _scroll = 0;
             _screen = Screen.HighScores;
         }
 
@@ -610,7 +611,7 @@ namespace DalleVia.Core
         private void OpenForm(Screen f)
         {
             _formReturn = _screen;
-            this._formReopensMenu = true;
+            _formReopensMenu = true;
             if (f == Screen.HighScores) _scoreHighlight = 0;
             _screen = f;
             _scroll = 0;
@@ -626,7 +627,7 @@ namespace DalleVia.Core
                 _settingsDirty = false;
             }
             _screen = _formReturn;
-            _menuOpen = this._formReopensMenu;
+            _menuOpen = _formReopensMenu;
             _menuSel = 0;
         }
 
@@ -774,7 +775,7 @@ namespace DalleVia.Core
                     if (!_debugOpen)
                     {
                         if (_menuOpen) { Dim(g); Hit(0, 0, W, H, (_, _) => Back()); DrawMenu(g); }
-                        else if (_game.CurrentState == 21) DrawModeList(g);
+                        else if (_game.CurrentState == State.ModeMenu) DrawModeList(g);
                     }
                     break;
                 case Screen.Help:
@@ -1043,7 +1044,7 @@ namespace DalleVia.Core
         /// <summary>The player's first key for the action, in its short name, or nothing bound.</summary>
         private string PrimaryName(GameAction action)
         {
-            for (int s = 0; s < 2; s++)
+            for (int s = 0; s < InputBindings.Slots; s++)
             { string n = _bind.Get(LastDevice, action, s); if (n != "") return InputBindings.Short(n); }
             return null;
         }
@@ -1054,7 +1055,7 @@ namespace DalleVia.Core
             var groups = new List<string>();
             foreach (var a in actions)
             {
-                var slots = Enumerable.Range(0, 2).Select(s => _bind.Get(LastDevice, a, s))
+                var slots = Enumerable.Range(0, InputBindings.Slots).Select(s => _bind.Get(LastDevice, a, s))
                     .Where(n => n != "").Select(InputBindings.Short);
                 string joined = string.Join("/", slots);
                 groups.Add(joined.Length == 0 ? "-" : joined);
@@ -1088,8 +1089,8 @@ namespace DalleVia.Core
         private void ClearScores()
         {
             _scoreCleared = true;
-            this._hof.Clear(0, "aaa", 0);
-            _save.HighScores = this._hof.Export(0).Select(e => new ScoreEntry { Name = e.Item1, Score = e.Item2 }).ToList();
+            _hof.Clear(0, "aaa", 0);
+            _save.HighScores = _hof.Export(0).Select(e => new ScoreEntry { Name = e.Name, Score = e.Score }).ToList();
             _storage.Save(_save);
             _scoreHighlight = -1;
             ShowNote("Scores cleared");
@@ -1178,7 +1179,7 @@ namespace DalleVia.Core
                     continue;
                 }
                 DrawShadowed(g, InputBindings.Label(actions[r]), bx, ly, FontKind.Small, 0xffe0a0);
-                for (int s = 0; s < 2; s++)
+                for (int s = 0; s < InputBindings.Slots; s++)
                 {
                     int sx = bx + labelW + s * slotW;
                     bool sel = r == _ctrlRow && s == _ctrlCol;
@@ -1194,7 +1195,7 @@ namespace DalleVia.Core
                         _ctrlRow = row; _ctrlCol = col; _capturing = true;
                     }, () => { if (!_capturing) { _ctrlRow = row; _ctrlCol = col; } });
                     string name = sel && _capturing ? "..." : InputBindings.Short(_bind.Get(device, actions[r], s));
-                    DrawShadowed(g, name, sx, ly, FontKind.Small, sel ? 0xffffff : 0xffffff);
+                    DrawShadowed(g, name, sx, ly, FontKind.Small, 0xffffff);
                 }
             }
 
