@@ -69,10 +69,8 @@ public sealed class CutscenePlayer
                 case 0: // Create
                 {
                     sbyte id = _script.ReadByte();
-                    short worldX = _script.ReadShort();
-                    short worldY = _script.ReadShort();
-                    ActorX[id] = worldX;
-                    ActorY[id] = worldY;
+                    ActorX[id] = _script.ReadShort();
+                    ActorY[id] = _script.ReadShort();
                     ActorVisible[id] = true;
                     break;
                 }
@@ -84,21 +82,16 @@ public sealed class CutscenePlayer
                 }
                 case 2: // MoveCamera
                 {
-                    short eventX = _script.ReadShort();
-                    short eventY = _script.ReadShort();
-                    CameraX = eventX * _scaleX >> 4;
-                    CameraY = eventY * _scaleY >> 4;
+                    CameraX = _script.ReadShort() * _scaleX >> 4;
+                    CameraY = _script.ReadShort() * _scaleY >> 4;
                     break;
                 }
                 case 3: // MoveActor (8-bit deltas, new frame)
                 {
                     sbyte id = _script.ReadByte();
-                    short deltaX = _script.ReadByte();
-                    short deltaY = _script.ReadByte();
-                    sbyte nextFrame = _script.ReadByte();
-                    ActorX[id] = (short)(ActorX[id] + deltaX);
-                    ActorY[id] = (short)(ActorY[id] + deltaY);
-                    Frame[id] = nextFrame;
+                    ActorX[id] = (short)(ActorX[id] + _script.ReadByte());
+                    ActorY[id] = (short)(ActorY[id] + _script.ReadByte());
+                    Frame[id] = _script.ReadByte();
                     break;
                 }
                 case 4: // PlaySound
@@ -122,9 +115,9 @@ public sealed class CutscenePlayer
             }
             _counter = _nextEventAt;
 
-            sbyte resultNu = _script.ReadByte();
-            if (resultNu >= 0)
-                _nextEventAt += resultNu;
+            sbyte delay = _script.ReadByte();
+            if (delay >= 0)
+                _nextEventAt += delay;
             else
                 _nextEventAt = -1;
         }
@@ -209,10 +202,8 @@ public sealed class CutscenePlayer2
                 case 0: // Create
                 {
                     sbyte id = _script.ReadByte();
-                    short worldX = _script.ReadShort();
-                    short worldY = _script.ReadShort();
-                    ActorX[id] = worldX;
-                    ActorY[id] = worldY;
+                    ActorX[id] = _script.ReadShort();
+                    ActorY[id] = _script.ReadShort();
                     ActorVisible[id] = true;
                     break;
                 }
@@ -224,27 +215,21 @@ public sealed class CutscenePlayer2
                 }
                 case 2: // MoveCamera
                 {
-                    short eventX = _script.ReadShort();
-                    short eventY = _script.ReadShort();
-                    CameraX = eventX * ScaleX >> 4;
-                    CameraY = eventY * ScaleY >> 4;
+                    CameraX = _script.ReadShort() * ScaleX >> 4;
+                    CameraY = _script.ReadShort() * ScaleY >> 4;
                     break;
                 }
                 case 3: // MoveActor
                 {
                     sbyte id = _script.ReadByte();
-                    int deltaX = _script.ReadByte();
-                    short deltaY = _script.ReadByte();
-                    sbyte nextFrame = _script.ReadByte();
-                    ActorX[id] = (short)(ActorX[id] + deltaX);
-                    ActorY[id] = (short)(ActorY[id] + deltaY);
-                    Frame[id] = nextFrame;
+                    ActorX[id] = (short)(ActorX[id] + _script.ReadByte());
+                    ActorY[id] = (short)(ActorY[id] + _script.ReadByte());
+                    Frame[id] = _script.ReadByte();
                     break;
                 }
                 case 4: // PlaySound (only 2 = Damage, with a 100 Hz / 200 ms buzz)
                 {
-                    int id = _script.ReadByte();
-                    if (id == 2)
+                    if (_script.ReadByte() == 2)
                     {
                         _host.Play(Sfx.Damage);
                         _host.Vibrate(100, 200);
@@ -274,18 +259,18 @@ public sealed class CutscenePlayer2
                 {
                     int x = _script.ReadShort();
                     int y = _script.ReadShort();
-                    _setTile(x, y, 16);
-                    _setTile(x + 1, y, 17);
-                    _setTile(x, y + 1, 18);
-                    _setTile(x + 1, y + 1, 19);
+                    _setTile(x, y, Tile2.GateTL);
+                    _setTile(x + 1, y, Tile2.GateTR);
+                    _setTile(x, y + 1, Tile2.GateBL);
+                    _setTile(x + 1, y + 1, Tile2.GateBR);
                     break;
                 }
             }
             _counter = _nextEventAt;
 
-            sbyte resultNu = _script.ReadByte();
-            if (resultNu >= 0)
-                _nextEventAt += resultNu;
+            sbyte delay = _script.ReadByte();
+            if (delay >= 0)
+                _nextEventAt += delay;
             else
                 _nextEventAt = -1;
         }
