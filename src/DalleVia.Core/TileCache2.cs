@@ -2,6 +2,7 @@ namespace DalleVia.Core
 {
     public sealed class TileCache2
     {
+        const int TL = Canvas.Top | Canvas.Left;
         int[] _data;
         int _mapW, _mapH;
         int _tileW, _tileH;
@@ -50,7 +51,7 @@ namespace DalleVia.Core
         {
             if (_cg == null) return;
             if (x >= _lastCol && x < _lastCol + _cols && y >= _lastRow && y < _lastRow + _rows)
-                _cg.DrawImage(_tiles[tile], (x % _cols) * _tileW, (y % _rows) * _tileH, 20);
+                _cg.DrawImage(_tiles[tile], (x % _cols) * _tileW, (y % _rows) * _tileH, TL);
         }
 
         void DrawTiles(Canvas g, int x, int y, int mapX, int mapY, int cntW, int cntH)
@@ -64,7 +65,7 @@ namespace DalleVia.Core
                 int drawX = x;
                 for (int w = 0; w < cntW; w++)
                 {
-                    g.DrawImage(_tiles[_data[(mapX + w) % _mapW + (mapY + h) % _mapH * _mapW]], drawX, drawY, 20);
+                    g.DrawImage(_tiles[_data[(mapX + w) % _mapW + (mapY + h) % _mapH * _mapW]], drawX, drawY, TL);
                     drawX += _tileW;
                 }
                 drawY += _tileH;
@@ -122,7 +123,7 @@ namespace DalleVia.Core
                     for (int r = 0; r < _rows; r++)
                     {
                         if (!ClampY) newDataOffs %= _data.Length;
-                        _cg.DrawImage(_tiles[_data[newDataOffs]], camShiftX, camShiftY, 20);
+                        _cg.DrawImage(_tiles[_data[newDataOffs]], camShiftX, camShiftY, TL);
                         newDataOffs += _mapW;
                         if ((camShiftY += _tileH) >= sh) camShiftY = 0;
                         if (r == cnt - 1) newDataOffs %= _mapW;
@@ -139,7 +140,7 @@ namespace DalleVia.Core
                     for (int c = 0; c < _cols; c++)
                     {
                         if (!ClampX) newDataOffs %= _data.Length;
-                        _cg.DrawImage(_tiles[_data[newDataOffs]], camShiftX, camShiftY, 20);
+                        _cg.DrawImage(_tiles[_data[newDataOffs]], camShiftX, camShiftY, TL);
                         newDataOffs++;
                         if ((camShiftX += _tileW) >= sw) camShiftX = 0;
                         if (c == cnt - 1) newDataOffs -= _mapW;
@@ -154,10 +155,10 @@ namespace DalleVia.Core
             int finalY = camY - dy;
             finalX %= sw; finalY %= sh;
 
-            g.DrawImage(_cache, x - dx - finalX, y - dy - finalY, 20); // top left
-            g.DrawImage(_cache, x - dx - finalX, y - dy - finalY + sh, 20); // bottom left
-            g.DrawImage(_cache, x - dx - finalX + sw, y - dy - finalY, 20); // top right
-            g.DrawImage(_cache, x - dx - finalX + sw, y - dy - finalY + sh, 20); // bottom right
+            g.DrawImage(_cache, x - dx - finalX, y - dy - finalY, TL); // top left
+            g.DrawImage(_cache, x - dx - finalX, y - dy - finalY + sh, TL); // bottom left
+            g.DrawImage(_cache, x - dx - finalX + sw, y - dy - finalY, TL); // top right
+            g.DrawImage(_cache, x - dx - finalX + sw, y - dy - finalY + sh, TL); // bottom right
         }
     }
 }

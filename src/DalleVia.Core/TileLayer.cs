@@ -18,7 +18,6 @@ namespace DalleVia.Core
 
         public void LoadLayer(DataReader r, int layer)
         {
-            _ = r.Position;
             r.ReadByte();
             r.Skip(layer * 4);
             int offset = r.ReadInt();
@@ -37,11 +36,11 @@ namespace DalleVia.Core
         {
             Width = r.ReadShort();
             Height = r.ReadShort();
-            sbyte tpb = r.ReadByte();
+            sbyte bitsPerTile = r.ReadByte();
             if (Tiles == null || Tiles.Length != Width * Height)
                 Tiles = new int[Width * Height];
             int tilesPerWord = 8, nibbleSize = 4, bitmask = 0x0F;
-            if (tpb == 8) { tilesPerWord = 4; nibbleSize = 8; bitmask = 0xFF; }
+            if (bitsPerTile == 8) { tilesPerWord = 4; nibbleSize = 8; bitmask = 0xFF; }
             for (int i = 0; i < Width * Height;)
             {
                 int word = r.ReadInt();
