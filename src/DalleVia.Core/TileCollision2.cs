@@ -35,24 +35,24 @@ namespace DalleVia.Core
             if (y < 0) y = (y % pxH) + pxH;
             else if (y >= pxH) y %= pxH;
 
-            int tileX, tileXTo, tileY, maxTileY, dTile;
+            int tileFrom, tileTo, spanTile, spanEnd, dTile;
             if (dx != 0)
             {
-                tileX = x; tileXTo = x + dx;
-                if (dx > 0) { tileX += w; tileXTo += w; }
-                else if (tileXTo < 0) tileXTo -= _tileW - 1;   // rounds down: left of column 0 is column -1
-                tileX /= _tileW; tileXTo /= _tileW;
-                if ((tileX >>= shift) != (tileXTo >>= shift))
+                tileFrom = x; tileTo = x + dx;
+                if (dx > 0) { tileFrom += w; tileTo += w; }
+                else if (tileTo < 0) tileTo -= _tileW - 1;   // rounds down: left of column 0 is column -1
+                tileFrom /= _tileW; tileTo /= _tileW;
+                if ((tileFrom >>= shift) != (tileTo >>= shift))
                 {
-                    tileY = (y / _tileH) >> shift;
-                    maxTileY = ((y + h) / _tileH) >> shift;
-                    dTile = (tileXTo + _mapW) % _mapW + tileY * _mapW;
-                    for (; tileY <= maxTileY; tileY++)
+                    spanTile = (y / _tileH) >> shift;
+                    spanEnd = ((y + h) / _tileH) >> shift;
+                    dTile = (tileTo + _mapW) % _mapW + spanTile * _mapW;
+                    for (; spanTile <= spanEnd; spanTile++)
                     {
                         int flags = _flags[_map[dTile]];
                         if (flags != 0)
                         {
-                            if (dx > 0 && (flags & 2) == 0) { OutDx = tileXTo * _tileW - (w >> shift) - (x >> shift) - 1 << shift; _hitX = true; break; }
+                            if (dx > 0 && (flags & 2) == 0) { OutDx = tileTo * _tileW - (w >> shift) - (x >> shift) - 1 << shift; _hitX = true; break; }
                             else if (dx < 0 && (flags & 4) == 0) { OutDx = (-x) % (_tileW << shift); _hitX = true; break; }
                         }
                         dTile = (dTile + _mapW) < _map.Length ? dTile + _mapW : (dTile + _mapW) % _map.Length;
@@ -61,23 +61,23 @@ namespace DalleVia.Core
             }
             if (dy != 0)
             {
-                tileX = y; tileXTo = y + dy;
-                if (dy > 0) { tileX += h; tileXTo += h; }
-                else if (tileXTo < 0) tileXTo -= _tileH - 1;   // rounds down: above row 0 is row -1
-                tileX /= _tileH; tileXTo /= _tileH;
-                if ((tileX >>= shift) != (tileXTo >>= shift))
+                tileFrom = y; tileTo = y + dy;
+                if (dy > 0) { tileFrom += h; tileTo += h; }
+                else if (tileTo < 0) tileTo -= _tileH - 1;   // rounds down: above row 0 is row -1
+                tileFrom /= _tileH; tileTo /= _tileH;
+                if ((tileFrom >>= shift) != (tileTo >>= shift))
                 {
-                    tileY = (x + OutDx + pxW) / _tileW >> shift;   // a map width on, so past either edge stays positive
-                    maxTileY = ((x + OutDx + pxW + w) / _tileW >> shift);
-                    dTile = tileY % _mapW + (tileXTo + _mapH) * _mapW;   // a map height on: the loop's wrap brings it back
-                    int dCol = tileY % _mapW;
-                    for (; tileY <= maxTileY; tileY++)
+                    spanTile = (x + OutDx + pxW) / _tileW >> shift;   // a map width on, so past either edge stays positive
+                    spanEnd = ((x + OutDx + pxW + w) / _tileW >> shift);
+                    dTile = spanTile % _mapW + (tileTo + _mapH) * _mapW;   // a map height on: the loop's wrap brings it back
+                    int dCol = spanTile % _mapW;
+                    for (; spanTile <= spanEnd; spanTile++)
                     {
                         if (dTile >= _map.Length) dTile %= _map.Length;
                         int flags = _flags[_map[dTile]];
                         if (flags != 0)
                         {
-                            if (dy > 0 && (flags & 8) == 0) { OutDy = tileXTo * _tileH - (h >> shift) - (y >> shift) - 1 << shift; _hitY = true; break; }
+                            if (dy > 0 && (flags & 8) == 0) { OutDy = tileTo * _tileH - (h >> shift) - (y >> shift) - 1 << shift; _hitY = true; break; }
                             else if (dy < 0 && (flags & 16) == 0) { OutDy = (-y) % (_tileH << shift); _hitY = true; break; }
                         }
                         dTile++;
