@@ -30,10 +30,9 @@ internal static class Launcher
 
     static Launcher()
     {
-        string v = "v";
         string? tag = typeof(Launcher).Assembly.GetName().Version is { } build
             ? $"{build.Major}.{build.Minor}.{build.Build}" : null;
-        Version = v + (tag ?? "?");
+        Version = "v" + (tag ?? "?");
     }
 
     // Collection logo for the launcher title, plus the optional intro card shown before it
@@ -72,8 +71,7 @@ internal static class Launcher
     static Dictionary<int, List<string>>? _script, _shots;
 
     public static int Run(DisplaySettings s, InputBindings bind, ModManager mods, Func<int, IAssets> original,
-        System.Collections.Generic.Dictionary<int, System.Collections.Generic.List<string>>? script = null,
-        System.Collections.Generic.Dictionary<int, System.Collections.Generic.List<string>>? shots = null,
+        Dictionary<int, List<string>>? script = null, Dictionary<int, List<string>>? shots = null,
         int quitAfter = -1, bool splash = false)
     {
         _mods = mods; _original = original;
@@ -215,8 +213,8 @@ internal static class Launcher
     {
         int sw = GetScreenWidth(), sh = GetScreenHeight();
         float k = s.IntegerScale ? Math.Max(1, Math.Min(sw / W0, sh / H0))
-            : Math.Min(sw / 320f, sh / 290f);
-        float ox = MathF.Floor((sw - 320 * k) / 2), oy = MathF.Floor((sh - 290 * k) / 2);
+            : Math.Min((float)sw / W0, (float)sh / H0);
+        float ox = MathF.Floor((sw - W0 * k) / 2), oy = MathF.Floor((sh - H0 * k) / 2);
         _k = k; _ox = ox; _oy = oy;
         var font = GetFontDefault();
         SetTextureFilter(font.Texture, s.UsesBilinear ? TextureFilter.Bilinear : TextureFilter.Point);
@@ -225,17 +223,16 @@ internal static class Launcher
         float Width(string t, int size) => MeasureTextEx(font, t, size * k, size * k / 10).X / k;
         void Text(string t, float x, float y, int size, Color c) =>
             DrawTextEx(font, t, new Vector2(ox + x * k, oy + y * k), size * k, size * k / 10, c);
-        void Centered(string t, float y, int size, Color c) => Text(t, (320 - Width(t, size)) / 2, y, size, c);
+        void Centered(string t, float y, int size, Color c) => Text(t, (W0 - Width(t, size)) / 2, y, size, c);
 
-        Rect(0, 0, 320, 290, Bg);
+        Rect(0, 0, W0, H0, Bg);
         // Logo in the frame's top strip (the opaque area), between the Bg fill and the rows.
-        Texture2D? lt = Logo();
-        if (lt is { } t)
+        if (Logo() is { } t)
         {
             SetTextureFilter(t, s.UsesBilinear ? TextureFilter.Bilinear : TextureFilter.Point);
             DrawTexturePro(t, new Rectangle(0, 0, t.Width, t.Height),
                 new Rectangle(ox + (W0 - t.Width) / 2 * k, oy + 4 * k, t.Width * k, t.Height * k),
-                System.Numerics.Vector2.Zero, 0, Color.White);
+                Vector2.Zero, 0, Color.White);
         }
         else Centered("Miki's World", 6, 30, Color.White);
 
@@ -258,7 +255,7 @@ internal static class Launcher
                 Text(shown, (RowX + RowW - 4) - Width(shown, 10), ry + 4, 10, row.Game != 0 ? Sub : Color.White);
             }
         }
-        Text(Version, 320 - Width(Version, 8) - 4, 290 - 11, 8, new(255, 224, 160, 140));
+        Text(Version, W0 - Width(Version, 8) - 4, H0 - 11, 8, new(255, 224, 160, 140));
 
         if (_padLast)
         {
@@ -416,8 +413,8 @@ internal static class Launcher
     {
         int sw = GetScreenWidth(), sh = GetScreenHeight();
         float k = s.IntegerScale ? Math.Max(1, Math.Min(sw / W0, sh / H0))
-            : Math.Min(sw / 320f, sh / 290f);
-        float ox = MathF.Floor((sw - 320 * k) / 2), oy = MathF.Floor((sh - 290 * k) / 2);
+            : Math.Min((float)sw / W0, (float)sh / H0);
+        float ox = MathF.Floor((sw - W0 * k) / 2), oy = MathF.Floor((sh - H0 * k) / 2);
         _k = k; _ox = ox; _oy = oy;
         var font = GetFontDefault();
         void Rect(float x, float y, float w, float h, Color c) =>
@@ -425,10 +422,10 @@ internal static class Launcher
         float Width(string t, int size) => MeasureTextEx(font, t, size * k, size * k / 10).X / k;
         void Text(string t, float x, float y, int size, Color c) =>
             DrawTextEx(font, t, new Vector2(ox + x * k, oy + y * k), size * k, size * k / 10, c);
-        void Centered(string t, float y, int size, Color c) => Text(t, (320 - Width(t, size)) / 2, y, size, c);
+        void Centered(string t, float y, int size, Color c) => Text(t, (W0 - Width(t, size)) / 2, y, size, c);
 
         SetTextureFilter(font.Texture, s.UsesBilinear ? TextureFilter.Bilinear : TextureFilter.Point);
-        Rect(0, 0, 320, 290, Bg);
+        Rect(0, 0, W0, H0, Bg);
         Centered(device == BindingDevice.Keyboard ? "Keyboard keys" : "Gamepad", 12, 20, Color.White);
         var actions = InputBindings.Actions;
         Rect(CtlX - 4, CtlY - 4, CtlW + 8, (actions.Length + 1) * CtlRowH + 8, Color.White);
@@ -444,7 +441,7 @@ internal static class Launcher
                 continue;
             }
             Text(InputBindings.Label(actions[i]), CtlX + 4, ry + 4, 10, Sub);
-            for (int c = 0; c < 2; c++)
+            for (int c = 0; c < InputBindings.Slots; c++)
             {
                 float x = ctlBase + c * colW;
                 bool cur = i == row && c == col;
@@ -525,8 +522,8 @@ internal static class Launcher
     {
         int sw = GetScreenWidth(), sh = GetScreenHeight();
         float k = s.IntegerScale ? Math.Max(1, Math.Min(sw / W0, sh / H0))
-            : Math.Min(sw / 320f, sh / 290f);
-        float ox = MathF.Floor((sw - 320 * k) / 2), oy = MathF.Floor((sh - 290 * k) / 2);
+            : Math.Min((float)sw / W0, (float)sh / H0);
+        float ox = MathF.Floor((sw - W0 * k) / 2), oy = MathF.Floor((sh - H0 * k) / 2);
         _k = k; _ox = ox; _oy = oy;
         var font = GetFontDefault();
         void Rect(float x, float y, float w, float h, Color c) =>
@@ -534,7 +531,7 @@ internal static class Launcher
         float Width(string t, int size) => MeasureTextEx(font, t, size * k, size * k / 10).X / k;
         void Text(string t, float x, float y, int size, Color c) =>
             DrawTextEx(font, t, new Vector2(ox + x * k, oy + y * k), size * k, size * k / 10, c);
-        void Centered(string t, float y, int size, Color c) => Text(t, (320 - Width(t, size)) / 2, y, size, c);
+        void Centered(string t, float y, int size, Color c) => Text(t, (W0 - Width(t, size)) / 2, y, size, c);
 
         string Fit(string t, float max, int size)
         {
@@ -544,7 +541,7 @@ internal static class Launcher
         }
 
         SetTextureFilter(font.Texture, s.UsesBilinear ? TextureFilter.Bilinear : TextureFilter.Point);
-        Rect(0, 0, 320, 290, Bg);
+        Rect(0, 0, W0, H0, Bg);
         Centered("Mods", 12, 20, Color.White);
         Rect(ModX - 4, ModY - 4, ModW + 8, ModRows * ModH + 8, Color.White);
         Rect(ModX - 3, ModY - 3, ModW + 6, ModRows * ModH + 6, Panel);
