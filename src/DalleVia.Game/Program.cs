@@ -129,7 +129,7 @@ internal static class Program
         Raylib.SetExitKey(KeyboardKey.Null);
         Raylib.SetTargetFPS(60);
         // the smallest window the launcher page still fits in
-        Raylib.SetWindowMinSize(320, 290);
+        Raylib.SetWindowMinSize(Launcher.W0, Launcher.H0);
         int result = 0;
         bool atLauncher = true;
         while (true)
@@ -192,7 +192,7 @@ internal static class Program
     private static void RestoreLauncherWindow(DisplaySettings settings)
     {
         Raylib.SetWindowTitle("Miki's World");
-        Raylib.SetWindowMinSize(320, 290);
+        Raylib.SetWindowMinSize(Launcher.W0, Launcher.H0);
         if (!settings.Fullscreen) Raylib.SetWindowSize(MaxViewW, 580);
     }
 
@@ -247,7 +247,7 @@ internal static class Program
             var zoom = new ZoomTransition();
             // Frame View 1 draws the game at a larger view, sized from the screen and the zoom
             int gameZoom = settings.View == DisplayView.Extended ? ViewZoom(settings, bh) : 0;
-            int zoomAlpha = gameZoom;     // the zoom last rendered
+            int renderedZoom = gameZoom;  // the zoom last rendered
             float overlayScale = 1f;      // the last scale actually rendered (the zoom animation's source)
             double resizedAt = -1;        // when the window was last resized, for the snap delay
             Vector2 lastPointer = Vector2.Zero;
@@ -301,13 +301,13 @@ internal static class Program
                     {
                         var (natW, natH) = SizeFor(newGameZoom, bw, bh);
                         zoom.Start(canvasNow, overlayScale, NaturalScale(settings, Raylib.GetScreenWidth(), Raylib.GetScreenHeight(), natW, natH),
-                            zoomAlpha); // from the value last rendered, not assumed 0
+                            renderedZoom); // from the value last rendered, not assumed 0
                     }
                     gameZoom = newGameZoom;
                 }
                 int pictureZoom = newGameZoom == 0 ? 0 : zoom.PictureZoom(canvasNow, newGameZoom);
                 (w, h) = pictureZoom != 0 ? SizeFor(pictureZoom, bw, bh) : (bw, bh);
-                zoomAlpha = pictureZoom;
+                renderedZoom = pictureZoom;
                 if (w != bitmap.Width || h != bitmap.Height)
                 {
                     bitmap = new(w, h);
@@ -397,10 +397,10 @@ internal static class Program
                 float scalef = zoom.Running(canvasNow) ? zoom.Scale(canvasNow)
                                                        : NaturalScale(settings, sw, sh, w, h);
                 overlayScale = scalef;
-                float bw2 = w * scalef, bh2 = h * scalef;
+                float drawW = w * scalef, drawH = h * scalef;
                 // centred on whole pixels, so the pixel font stays sharp
-                float ox = MathF.Floor((sw - bw2) / 2f), oy = MathF.Floor((sh - bh2) / 2f);
-                post.Present(texture, settings.Filter, new Rectangle(ox, oy, bw2, bh2), () =>
+                float ox = MathF.Floor((sw - drawW) / 2f), oy = MathF.Floor((sh - drawH) / 2f);
+                post.Present(texture, settings.Filter, new Rectangle(ox, oy, drawW, drawH), () =>
                 {
                     foreach (var t in canvas.Texts) metrics.Draw(t, ox, oy, scalef);
                 });
@@ -408,11 +408,11 @@ internal static class Program
 
                 // the mouse, mapped into game coordinates
                 var mouse = Raylib.GetMousePosition();
-                int gx = (int)MathF.Floor((mouse.X - ox) / scalef), gyRaw = (int)MathF.Floor((mouse.Y - oy) / scalef);
-                if (gx >= 0 && gyRaw >= 0 && gx < w && gyRaw < h)
+                int gx = (int)MathF.Floor((mouse.X - ox) / scalef), gy = (int)MathF.Floor((mouse.Y - oy) / scalef);
+                if (gx >= 0 && gy >= 0 && gx < w && gy < h)
                 {
-                    if (mouse != lastPointer) app.PointerMoved(gx, gyRaw);
-                    if (Raylib.IsMouseButtonPressed(MouseButton.Left)) app.PointerPressed(gx, gyRaw);
+                    if (mouse != lastPointer) app.PointerMoved(gx, gy);
+                    if (Raylib.IsMouseButtonPressed(MouseButton.Left)) app.PointerPressed(gx, gy);
                     float wheel = Raylib.GetMouseWheelMove();
                     if (wheel != 0) app.PointerWheel(wheel < 0 ? 1 : -1);
                 }
