@@ -67,7 +67,7 @@ internal sealed class PostProcessor : IDisposable
         () => (Vertex(false), Resource("lcd")));
     private Shader? Crt() => Get("crt",
         () => (Vertex(false), Resource("crt")));
-    private Shader? SfxPass(int i) => Get("scalefx" + i,
+    private Shader? ScaleFxPass(int i) => Get("scalefx" + i,
         () => (Vertex(true), Libretro("scalefx-pass" + i)));
 
     /// <summary>The requested filter if its assets are available, otherwise
@@ -81,7 +81,7 @@ internal sealed class PostProcessor : IDisposable
             DisplayFilter.XBRZ => Xbrz() is not null,
             DisplayFilter.LCD => Lcd() is not null,
             DisplayFilter.CRT => Crt() is not null,
-            DisplayFilter.ScaleFX => Enumerable.Range(0, 5).All(i => SfxPass(i) is not null),
+            DisplayFilter.ScaleFX => Enumerable.Range(0, 5).All(i => ScaleFxPass(i) is not null),
             _ => true,
         };
         if (!available)
@@ -150,51 +150,51 @@ internal sealed class PostProcessor : IDisposable
 
     // ----- ScaleFX ------------------------------------------------------
 
-    private RenderTexture2D[]? _sfx;
-    private int _sfxW, _sfxH;
-    private bool _sfxFloat;
+    private RenderTexture2D[]? _scaleFx;
+    private int _scaleFxW, _scaleFxH;
+    private bool _scaleFxFloat;
 
     private void UnloadScaleFx()
     {
-        if (_sfx is null) return;
-        for (int i = 0; i < _sfx.Length; i++)
+        if (_scaleFx is null) return;
+        for (int i = 0; i < _scaleFx.Length; i++)
         {
-            if (_sfxFloat && i < 4)
+            if (_scaleFxFloat && i < 4)
             {
-                Rlgl.UnloadTexture(_sfx[i].Texture.Id);
-                Rlgl.UnloadFramebuffer(_sfx[i].Id);
+                Rlgl.UnloadTexture(_scaleFx[i].Texture.Id);
+                Rlgl.UnloadFramebuffer(_scaleFx[i].Id);
             }
-            else UnloadRenderTexture(_sfx[i]);
+            else UnloadRenderTexture(_scaleFx[i]);
         }
-        _sfx = null;
+        _scaleFx = null;
     }
 
     private void EnsureScaleFx(int gw, int gh)
     {
-        if (_sfx != null && _sfxW == gw && _sfxH == gh) return;
+        if (_scaleFx != null && _scaleFxW == gw && _scaleFxH == gh) return;
         UnloadScaleFx();
-        _sfx = new RenderTexture2D[5];
-        _sfxFloat = true;
+        _scaleFx = new RenderTexture2D[5];
+        _scaleFxFloat = true;
         for (int i = 0; i < 4; i++)
         {
-            _sfx[i] = FloatTarget(gw, gh, out bool isFloat);
-            _sfxFloat &= isFloat;
-            SetTextureFilter(_sfx[i].Texture, TextureFilter.Point);
-            SetTextureWrap(_sfx[i].Texture, TextureWrap.Clamp);
+            _scaleFx[i] = FloatTarget(gw, gh, out bool isFloat);
+            _scaleFxFloat &= isFloat;
+            SetTextureFilter(_scaleFx[i].Texture, TextureFilter.Point);
+            SetTextureWrap(_scaleFx[i].Texture, TextureWrap.Clamp);
         }
-        if (!_sfxFloat)
+        if (!_scaleFxFloat)
             LogConsole.Log("float render targets unavailable: ScaleFX runs with 8-bit intermediates");
-        _sfx[4] = LoadRenderTexture(gw * 3, gh * 3);
-        SetTextureFilter(_sfx[4].Texture, TextureFilter.Bilinear);
-        _sfxW = gw;
-        _sfxH = gh;
+        _scaleFx[4] = LoadRenderTexture(gw * 3, gh * 3);
+        SetTextureFilter(_scaleFx[4].Texture, TextureFilter.Bilinear);
+        _scaleFxW = gw;
+        _scaleFxH = gh;
     }
 
     /// <summary>Draws one shader pass of the ScaleFX chain into its target.</summary>
     private void RunPass(int i, Texture2D source, Texture2D? extra, string? extraName)
     {
-        var sh = SfxPass(i)!.Value;
-        var target = _sfx![i];
+        var sh = ScaleFxPass(i)!.Value;
+        var target = _scaleFx![i];
         int w = target.Texture.Width;
         int h = target.Texture.Height;
         BeginTextureMode(target);
@@ -224,10 +224,10 @@ internal sealed class PostProcessor : IDisposable
         EnsureScaleFx(game.Width, game.Height);
         SetTextureFilter(game, TextureFilter.Point);
         RunPass(0, game, null, null);
-        RunPass(1, _sfx![0].Texture, null, null);
-        RunPass(2, _sfx![1].Texture, _sfx[0].Texture, "PassPrev2Texture");
-        RunPass(3, _sfx![2].Texture, null, null);
-        RunPass(4, _sfx![3].Texture, game, "PassPrev5Texture");
+        RunPass(1, _scaleFx![0].Texture, null, null);
+        RunPass(2, _scaleFx![1].Texture, _scaleFx[0].Texture, "PassPrev2Texture");
+        RunPass(3, _scaleFx![2].Texture, null, null);
+        RunPass(4, _scaleFx![3].Texture, game, "PassPrev5Texture");
     }
 
     // ----- Compositing --------------------------------------------------
@@ -311,7 +311,7 @@ internal sealed class PostProcessor : IDisposable
             }
             case DisplayFilter.ScaleFX:
             {
-                var result = _sfx![4].Texture;
+                var result = _scaleFx![4].Texture;
                 DrawTexturePro(result,
                     new Rectangle(0, 0, result.Width, result.Height),
                     dest, Vector2.Zero, 0, Color.White);
