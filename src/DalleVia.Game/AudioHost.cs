@@ -49,11 +49,11 @@ internal sealed class AudioHost : IGameHost, IDisposable
         {
             string file = SfxFiles.FileName(sound);
             string stem = Path.GetFileNameWithoutExtension(file);
-            string? listened = new[] { ".ogg", ".wav" }
+            string? ext = new[] { ".ogg", ".wav" }
                 .FirstOrDefault(e => assets.Exists(stem + e));
-            if (listened is not null)
+            if (ext is not null)
             {
-                _custom[sound] = (listened, assets.ReadResource(stem + listened));
+                _custom[sound] = (ext, assets.ReadResource(stem + ext));
             }
             else
             {
@@ -78,18 +78,16 @@ internal sealed class AudioHost : IGameHost, IDisposable
         double amplitude = RingTone.AmplitudeForVolume(_volume);
 
         //custom sound files play at the volume setting
-        foreach (KeyValuePair<Sfx, (string Ext, byte[] Data)> entry in _custom)
+        foreach ((Sfx sound, (string ext, byte[] data)) in _custom)
         {
-            (Sfx sound, (string ext, byte[] data)) = entry;
             Wave wave = Raylib.LoadWaveFromMemory(ext, data);
             _sounds[sound] = Raylib.LoadSoundFromWave(wave);
             Raylib.UnloadWave(wave);
             Raylib.SetSoundVolume(_sounds[sound], _volume / 100f);
         }
 
-        foreach (KeyValuePair<Sfx, RingTone> entry in _tones)
+        foreach ((Sfx sound, RingTone ring) in _tones)
         {
-            (Sfx sound, RingTone ring) = entry;
             short[] samples = ring.Render(SampleRate, amplitude, _octaveShift);
             fixed (short* data = samples)
             {

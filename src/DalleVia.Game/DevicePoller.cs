@@ -48,9 +48,9 @@ internal sealed class DevicePoller
     public static void PrimePadCapture()
     {
         _capStick.Clear();
-        int padP = FirstPad();
-        if (padP < 0) { return; }
-        foreach ((string d, _) in StickDirections(padP)) { _ = _capStick.Add(d); } //already held: it is not pressed
+        int pad = FirstPad();
+        if (pad < 0) { return; }
+        foreach ((string d, _) in StickDirections(pad)) { _capStick.Add(d); } //already held: it is not pressed
     }
 
     private static int FirstPad()
@@ -133,7 +133,7 @@ internal sealed class DevicePoller
 
     private void Set(string name, bool down, double now)
     {
-        if (_priming) { if (down) { _ = _padDown.Add(name); } return; }
+        if (_priming) { if (down) { _padDown.Add(name); } return; }
         if (down && _padDown.Add(name)) { _router.Press(BindingDevice.Gamepad, name, now); }
         else if (!down && _padDown.Remove(name)) { _router.Release(BindingDevice.Gamepad, name); }
     }

@@ -8,7 +8,7 @@ namespace DalleVia.Game;
 /// </summary>
 internal interface IInputTarget
 {
-    DalleVia.Core.App.InputContext Context { get; }
+    App.InputContext Context { get; }
 
     /// <summary>The action bindings gameplay input is read through.</summary>
     InputBindings Bindings { get; }

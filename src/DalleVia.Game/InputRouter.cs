@@ -74,7 +74,7 @@ namespace DalleVia.Game
         public void ReleaseAll(BindingDevice dev)
         {
             foreach (var key in new List<(BindingDevice Device, string Name)>(
-                System.Linq.Enumerable.Where(_held.Keys, k => k.Item1 == dev)))
+                _held.Keys.Where(k => k.Item1 == dev)))
                 Release(dev, key.Name);
         }
 

@@ -13,7 +13,7 @@ internal static class LogConsole
 
     private static bool _consoleReady, _openedConsole;
 
-    // standard-handle / console-attachment plumbing lives here rather than in win32.cs: it is diagnostics, not game I/O.
+    // standard-handle / console-attachment plumbing lives here: it is diagnostics, not game I/O.
     private const uint FileTypeDisk = 1, FileTypePipe = 3;
 
     [DllImport("kernel32.dll")] private static extern nint GetStdHandle(int which);

@@ -1,9 +1,7 @@
-using System.Collections;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using DalleVia.Core;
-using Rl = Raylib_cs.Raylib;
 
 namespace DalleVia.Game;
 

@@ -23,10 +23,10 @@ internal sealed class RaylibFontMetrics : IFontMetrics
         float size = Size(t.Font);
         var m = Raylib.MeasureTextEx(_font, t.Text, size, 1);
         float x = t.X, y = t.Y;
-        if ((t.Anchor & 1) != 0) x -= m.X / 2;
-        else if ((t.Anchor & 8) != 0) x -= m.X;
-        if ((t.Anchor & 32) != 0) y -= m.Y;
-        else if ((t.Anchor & 2) != 0) y -= m.Y / 2;
+        if ((t.Anchor & Canvas.HCenter) != 0) x -= m.X / 2;
+        else if ((t.Anchor & Canvas.Right) != 0) x -= m.X;
+        if ((t.Anchor & Canvas.Bottom) != 0) y -= m.Y;
+        else if ((t.Anchor & Canvas.VCenter) != 0) y -= m.Y / 2;
         var col = new Color((byte)(t.Rgb >> 16), (byte)(t.Rgb >> 8), (byte)t.Rgb, (byte)255);
         Raylib.DrawTextEx(_font, t.Text, new Vector2(ox + x * k, oy + y * k), size * k, k, col);
     }
