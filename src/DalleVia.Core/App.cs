@@ -835,12 +835,11 @@ namespace DalleVia.Core
 
         private void DrawSavedNote(Canvas g)
         {
-            string text = _note;
-            int w = g.Metrics.StringWidth(text, FontKind.Small);
+            int w = g.Metrics.StringWidth(_note, FontKind.Small);
             int h = g.Metrics.Height(FontKind.Small);
             int noteW = w + 8, noteH = h + 4;
             Panel(g, W - noteW - 3, H - noteH - 3, noteW, noteH);
-            DrawShadowed(g, text, W - noteW - 3 + 4, H - noteH - 3 + 2, FontKind.Small, 0xffffff);
+            DrawShadowed(g, _note, W - noteW - 3 + 4, H - noteH - 3 + 2, FontKind.Small, 0xffffff);
         }
 
         private void DrawSplash(Canvas g)

@@ -12,7 +12,7 @@ public sealed class Canvas
     /// (6 px advance, 12 px height) is used.</summary>
     public IFontMetrics Metrics { get; set; } = new SimpleFontMetrics();
 
-    private readonly Bitmap _t;
+    private readonly Bitmap _target;
     private int _tx, _ty;          // translate origin
     private int _cx, _cy, _cw, _ch; // clip rect
     private FontKind _font;
@@ -20,9 +20,9 @@ public sealed class Canvas
 
     public readonly List<TextCommand> Texts = new();
 
-    public Canvas(Bitmap target) { _t = target; _cw = target.Width; _ch = target.Height; }
+    public Canvas(Bitmap target) { _target = target; _cw = target.Width; _ch = target.Height; }
 
-    public Bitmap Target => _t;
+    public Bitmap Target => _target;
 
     public void SetColor(int r, int g, int b) => _color = unchecked((int)0xFF000000) | ((r & 0xFF) << 16) | ((g & 0xFF) << 8) | (b & 0xFF);
     public void SetColorArgb(int a, int r, int g, int b) => _color = ((a & 0xFF) << 24) | ((r & 0xFF) << 16) | ((g & 0xFF) << 8) | (b & 0xFF);
@@ -48,16 +48,16 @@ public sealed class Canvas
     {
         if (x < _cx || y < _cy || x >= _cx + _cw || y >= _cy + _ch) return;
         int tx = x + _tx, ty = y + _ty;
-        if ((uint)tx >= (uint)_t.Width || (uint)ty >= (uint)_t.Height) return;
+        if ((uint)tx >= (uint)_target.Width || (uint)ty >= (uint)_target.Height) return;
         int a = (argb >>> 24);
         if (a == 0) return;
-        int i = ty * _t.Width + tx;
-        if (a == 255) { _t.Pixels[i] = argb; return; }
-        int d = _t.Pixels[i];
+        int i = ty * _target.Width + tx;
+        if (a == 255) { _target.Pixels[i] = argb; return; }
+        int d = _target.Pixels[i];
         int nr = (((argb >> 16) & 0xFF) * a + ((d >> 16) & 0xFF) * (255 - a)) / 255;
         int ng = (((argb >> 8) & 0xFF) * a + ((d >> 8) & 0xFF) * (255 - a)) / 255;
         int nb = ((argb & 0xFF) * a + (d & 0xFF) * (255 - a)) / 255;
-        _t.Pixels[i] = unchecked((int)0xFF000000) | (nr << 16) | (ng << 8) | nb;
+        _target.Pixels[i] = unchecked((int)0xFF000000) | (nr << 16) | (ng << 8) | nb;
     }
 
     public void FillRect(int x, int y, int w, int h)

@@ -7,27 +7,27 @@ namespace DalleVia.Core;
 /// </summary>
 public sealed class DataReader
 {
-    private readonly byte[] _b;
+    private readonly byte[] _data;
     public int Position;
 
-    public DataReader(byte[] data) => _b = data;
+    public DataReader(byte[] data) => _data = data;
 
-    public int Length => _b.Length;
-    public int Remaining => _b.Length - Position;
+    public int Length => _data.Length;
+    public int Remaining => _data.Length - Position;
 
-    public sbyte ReadByte() => (sbyte)_b[Position++];
-    public bool ReadBoolean() => _b[Position++] != 0;
+    public sbyte ReadByte() => (sbyte)_data[Position++];
+    public bool ReadBoolean() => _data[Position++] != 0;
 
     public short ReadShort()
     {
-        short v = (short)((_b[Position] << 8) | _b[Position + 1]);
+        short v = (short)((_data[Position] << 8) | _data[Position + 1]);
         Position += 2;
         return v;
     }
 
     public int ReadInt()
     {
-        int v = (_b[Position] << 24) | (_b[Position + 1] << 16) | (_b[Position + 2] << 8) | _b[Position + 3];
+        int v = (_data[Position] << 24) | (_data[Position + 1] << 16) | (_data[Position + 2] << 8) | _data[Position + 3];
         Position += 4;
         return v;
     }
@@ -37,9 +37,9 @@ public sealed class DataReader
     /// <summary>DataOutput.writeUTF: 2-byte length prefix + UTF-8.</summary>
     public string ReadUTF()
     {
-        int len = (_b[Position] << 8) | _b[Position + 1];
+        int len = (_data[Position] << 8) | _data[Position + 1];
         Position += 2;
-        string s = Encoding.UTF8.GetString(_b, Position, len);
+        string s = Encoding.UTF8.GetString(_data, Position, len);
         Position += len;
         return s;
     }

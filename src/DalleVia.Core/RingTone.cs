@@ -45,39 +45,39 @@ public sealed class RingTone
 
     public static RingTone Decode(byte[] data)
     {
-        var m = new Bits(data);
-        if (m.Read(8) != 2) throw new System.IO.InvalidDataException("not a ring tone (header)");
-        if (m.Read(7) != 0x25) throw new System.IO.InvalidDataException("not a ringing tone programming command");
-        m.Align();
-        if (m.Read(7) != 0x1D) throw new System.IO.InvalidDataException("not a sound command");
-        if (m.Read(3) != 1) throw new System.IO.InvalidDataException("only basic songs are supported");
+        var bits = new Bits(data);
+        if (bits.Read(8) != 2) throw new System.IO.InvalidDataException("not a ring tone (header)");
+        if (bits.Read(7) != 0x25) throw new System.IO.InvalidDataException("not a ringing tone programming command");
+        bits.Align();
+        if (bits.Read(7) != 0x1D) throw new System.IO.InvalidDataException("not a sound command");
+        if (bits.Read(3) != 1) throw new System.IO.InvalidDataException("only basic songs are supported");
         var tone = new RingTone();
-        int nameLength = m.Read(4);
+        int nameLength = bits.Read(4);
         var sb = new StringBuilder();
-        for (int i = 0; i < nameLength; i++) sb.Append((char)m.Read(8));
+        for (int i = 0; i < nameLength; i++) sb.Append((char)bits.Read(8));
         tone.Name = sb.ToString();
         int scale = 1, style = 0, bpm = 63;
-        int patterns = m.Read(8);
+        int patterns = bits.Read(8);
         for (int p = 0; p < patterns; p++)
         {
-            if (m.Read(3) != 0) throw new System.IO.InvalidDataException("pattern header expected");
-            m.Read(2);
-            int repeat = m.Read(4);
-            int instructions = m.Read(8);
+            if (bits.Read(3) != 0) throw new System.IO.InvalidDataException("pattern header expected");
+            bits.Read(2);
+            int repeat = bits.Read(4);
+            int instructions = bits.Read(8);
             var pattern = new List<ToneNote>();
             for (int i = 0; i < instructions; i++)
             {
-                switch (m.Read(3))
+                switch (bits.Read(3))
                 {
                     case 1: // a note, or a rest
-                        int note = m.Read(4), dots = m.Read(3), duration = m.Read(2);
+                        int note = bits.Read(4), dots = bits.Read(3), duration = bits.Read(2);
                         double ms = 60000.0 * 4 / bpm / (1 << dots) * DurationFactor[duration];
                         pattern.Add(new ToneNote(note, scale, style, ms));
                         break;
-                    case 2: scale = m.Read(2); break;
-                    case 3: style = m.Read(2); break;
-                    case 4: bpm = Bpm[m.Read(5)]; break;
-                    case 5: m.Read(4); break;
+                    case 2: scale = bits.Read(2); break;
+                    case 3: style = bits.Read(2); break;
+                    case 4: bpm = Bpm[bits.Read(5)]; break;
+                    case 5: bits.Read(4); break;
                     default: throw new System.IO.InvalidDataException("unknown instruction");
                 }
             }
