@@ -19,7 +19,7 @@ namespace DalleVia.Game
             public double Since;
             public double Last;
         }
-        private readonly Dictionary<(BindingDevice, string), Held> _held = new();
+        private readonly Dictionary<(BindingDevice Device, string Name), Held> _held = new();
         private readonly Dictionary<Logical, int> _count = new();
         private readonly IInputTarget _app;
 
@@ -74,7 +74,7 @@ namespace DalleVia.Game
         public void ReleaseAll(BindingDevice dev)
         {
             foreach (var key in new List<(BindingDevice Device, string Name)>(
-                _held.Keys.Where(k => k.Item1 == dev)))
+                _held.Keys.Where(k => k.Device == dev)))
                 Release(dev, key.Name);
         }
 
