@@ -239,15 +239,15 @@ static class StandIn
     /// <summary>A ring tone the way <see cref="RingTone.Decode"/> reads it: a tempo and a few notes.</summary>
     static byte[] Tone(string name, int seed)
     {
-        var m = new Bits();
-        m.Put(8, 2).Put(7, 0x25).Align().Put(7, 0x1D).Put(3, 1).Put(4, name.Length);
-        foreach (char c in name) m.Put(8, c);
+        var bits = new Bits();
+        bits.Put(8, 2).Put(7, 0x25).Align().Put(7, 0x1D).Put(3, 1).Put(4, name.Length);
+        foreach (char c in name) bits.Put(8, c);
         int notes = 3 + seed % 3;
-        m.Put(8, 1).Put(3, 0).Put(2, 0).Put(4, 0).Put(8, notes + 2);
-        m.Put(3, 4).Put(5, 18);            // 200 bpm
-        m.Put(3, 2).Put(2, 1 + seed % 2);  // the scale
-        for (int n = 0; n < notes; n++) m.Put(3, 1).Put(4, 1 + (seed * 5 + n * 4) % 12).Put(3, 3).Put(2, 0);
-        return m.ToArray();
+        bits.Put(8, 1).Put(3, 0).Put(2, 0).Put(4, 0).Put(8, notes + 2);
+        bits.Put(3, 4).Put(5, 18);            // 200 bpm
+        bits.Put(3, 2).Put(2, 1 + seed % 2);  // the scale
+        for (int n = 0; n < notes; n++) bits.Put(3, 1).Put(4, 1 + (seed * 5 + n * 4) % 12).Put(3, 3).Put(2, 0);
+        return bits.ToArray();
     }
 
     // ---- cutscenes: [opcode, args..., delay], a negative delay ends the script
