@@ -73,8 +73,7 @@ namespace DalleVia.Game
         /// the same canonical code, and vice versa.
         public void ReleaseAll(BindingDevice dev)
         {
-            foreach (var key in new List<(BindingDevice Device, string Name)>(
-                _held.Keys.Where(k => k.Device == dev)))
+            foreach (var key in _held.Keys.Where(k => k.Device == dev).ToList())
                 Release(dev, key.Name);
         }
 
