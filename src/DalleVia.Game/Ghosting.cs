@@ -32,7 +32,7 @@ internal sealed class Ghosting(int bytes)
             if ((i & 3) == 3) { continue; } //alpha
             int diff = rgba[i] - _shown[i];
             if (diff == 0) { continue; }
-            int step = diff * Response >> 8;
+            int step = diff * Response / 256;
             if (step == 0) { step = diff > 0 ? 1 : -1; } //it always converges
             _shown[i] = (byte)(_shown[i] + step);
             rgba[i] = _shown[i];

@@ -24,7 +24,8 @@ internal static class Launcher
 
     // Gamepad sticks report analog movement, not button presses, so they edge-detect here.
     // First gamepad found wins: menus are single-player, and polling every pad flips a row per pad.
-    static bool _padLast, _stickLeft, _stickRight, _stickUp, _stickDown;
+    static bool _padLast;
+    static readonly bool[] _stickLeft = new bool[4], _stickRight = new bool[4], _stickUp = new bool[4], _stickDown = new bool[4];
     /// <summary>The assembly version, else "?".</summary>
     public static readonly string Version;
 
@@ -300,8 +301,8 @@ internal static class Launcher
             if (!IsGamepadAvailable(p)) continue;
             float x = GetGamepadAxisMovement(p, GamepadAxis.LeftX), y = GetGamepadAxisMovement(p, GamepadAxis.LeftY);
             bool l = x < -0.6f, r = x > 0.6f, u = y < -0.6f, d = y > 0.6f;
-            Nav stick = l && !_stickLeft ? Nav.Left : r && !_stickRight ? Nav.Right : u && !_stickUp ? Nav.Up : d && !_stickDown ? Nav.Down : Nav.None;
-            _stickLeft = l; _stickRight = r; _stickUp = u; _stickDown = d;
+            Nav stick = l && !_stickLeft[p] ? Nav.Left : r && !_stickRight[p] ? Nav.Right : u && !_stickUp[p] ? Nav.Up : d && !_stickDown[p] ? Nav.Down : Nav.None;
+            _stickLeft[p] = l; _stickRight[p] = r; _stickUp[p] = u; _stickDown[p] = d;
             if (stick != Nav.None) return stick;
             if (IsGamepadButtonPressed(p, GamepadButton.LeftFaceUp)) return Nav.Up;
             if (IsGamepadButtonPressed(p, GamepadButton.LeftFaceDown)) return Nav.Down;

@@ -477,6 +477,7 @@ internal static class Program
                       "\n\nDetails were saved to:\n" + where + "\n\nEnter: back     C: copy the error     Esc: quit";
         bool copied = false;
         int devFrame = 0;
+        Raylib.PollInputEvents();   // the key that was pressed in the crashed frame is not this screen's
         while (!Raylib.WindowShouldClose())
         {
             // a dev session just captures the recovery screen and moves on

@@ -63,6 +63,16 @@ public sealed class DesktopTests : IDisposable
     }
 
     [Fact]
+    public void Ghosting_moves_a_channel_the_same_share_up_and_down()
+    {
+        var ghosting = new Ghosting(4);
+        ghosting.Apply([0, 200, 0, 255], true);    // the first frame is shown as it is
+        byte[] next = [200, 0, 0, 255];
+        ghosting.Apply(next, true);
+        Assert.Equal(new byte[] { 117, 83, 0, 255 }, next);
+    }
+
+    [Fact]
     public void The_settings_and_bindings_stores_keep_what_was_changed()
     {
         string settings = Path.Combine(_dir, "settings.json"), bindings = Path.Combine(_dir, "bindings.json");
