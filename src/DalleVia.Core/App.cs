@@ -678,7 +678,7 @@ namespace DalleVia.Core
 
         public void PointerWheel(int dir)
         {
-            if (_screen == Screen.Help)
+            if (_screen == Screen.Help && !_debugOpen)
             {
                 _scroll = Math.Max(0, _scroll + dir);
                 return;

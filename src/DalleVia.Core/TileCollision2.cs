@@ -30,9 +30,9 @@ namespace DalleVia.Core
 
             int pxW = _mapW * _tileW << shift;
             int pxH = _mapH * _tileH << shift;
-            if (x < 0) x = (x % pxW) + pxW;
+            if (x < 0) x = ((x % pxW) + pxW) % pxW;
             else if (x >= pxW) x %= pxW;
-            if (y < 0) y = (y % pxH) + pxH;
+            if (y < 0) y = ((y % pxH) + pxH) % pxH;
             else if (y >= pxH) y %= pxH;
 
             int tileFrom, tileTo, spanTile, spanEnd, dTile;

@@ -83,6 +83,21 @@ public class PlayTests
     }
 
     [Fact]
+    public void Over_a_form_the_wheel_moves_the_debug_selection()
+    {
+        var s = new Session(1);
+        s.App.Update(20);
+        s.App.KeyPressed(0, 8);                     // the title's menu
+        s.App.KeyPressed(0, 6);
+        s.App.KeyPressed(0, 8);                     // Help
+        Assert.Equal("Help", s.App.DebugScreen);
+        s.App.ToggleDebugMenu();
+        s.App.PointerWheel(1);
+        s.App.KeyPressed(0, 8);
+        Assert.True(s.App.Debug.InfiniteLives);     // the second row, not the first
+    }
+
+    [Fact]
     public void Time_runs_out_as_a_hit_and_starts_again()
     {
         var s = new Session(1).NewGame();
@@ -136,6 +151,7 @@ public class PlayTests
         Assert.Equal(0, OutAcross(wall: 8, x: 24, y: 16, dx: 2, dy: 0));    // right of column 3: column 0, same row
         Assert.Equal(0, OutAcross(wall: 8, x: 0, y: 0, dx: 0, dy: -2));     // above row 0: row 2
         Assert.Equal(0, OutAcross(wall: 4, x: 31, y: 0, dx: 2, dy: 2));     // a fall while crossing the right edge
+        Assert.Equal(0, OutAcross(wall: 0, x: 24, y: -24, dx: 2, dy: 0));   // a whole map height above: row 0
     }
 
     [Fact]
